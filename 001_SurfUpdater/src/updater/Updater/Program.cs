@@ -2,18 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 namespace SurfUpdater;
-public sealed class UpdaterJob
-{
-  [System.Text.Json.Serialization.JsonPropertyName("appDir")] public string AppDir { get; set; } = "";
-  [System.Text.Json.Serialization.JsonPropertyName("appExe")] public string AppExe { get; set; } = "";
-  [System.Text.Json.Serialization.JsonPropertyName("stageDir")] public string StageDir { get; set; } = "";
-  [System.Text.Json.Serialization.JsonPropertyName("patchId")] public string PatchId { get; set; } = "";
-  [System.Text.Json.Serialization.JsonPropertyName("targetVersion")] public string TargetVersion { get; set; } = "";
-  [System.Text.Json.Serialization.JsonPropertyName("parentPid")] public int ParentPid { get; set; }
-  [System.Text.Json.Serialization.JsonPropertyName("restart")] public bool Restart { get; set; }
-  [System.Text.Json.Serialization.JsonPropertyName("testFailAfter")] public int TestFailAfter { get; set; }
-  [System.Text.Json.Serialization.JsonPropertyName("delete")] public string[] Delete { get; set; } = [];
-}
 internal static class Program
 {
   private static readonly string LocalRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelnoNex","updates","patch");
