@@ -83,7 +83,7 @@ static class SurfTtsWorker {
             _volume = EnvPercent("SURF_TTS_VOLUME", _volume);
             _pitch = EnvPercent("SURF_TTS_PITCH", _pitch);
             bool channel = args.Length > 0 && string.Equals(args[0], "--channel", StringComparison.OrdinalIgnoreCase);
-            string voice = args.Length > 1 && !string.IsNullOrWhiteSpace(args[1]) ? args[1] : "Ting-Ting";
+            string voice = args.Length > (channel ? 2 : 1) && !string.IsNullOrWhiteSpace(args[channel ? 2 : 1]) ? args[channel ? 2 : 1] : "Ting-Ting";
             if (!CreateVoice(voice) && !CreateVoice("Ting-Ting")) {
                 Write(new Dictionary<string, object> { { "ok", false }, { "error", "本机语音音色加载失败" } });
                 return 4;
@@ -163,6 +163,7 @@ static class SurfTtsWorker {
             _wave = new MemoryStream(wave, false);
             _player = new System.Media.SoundPlayer(_wave);
             Trace("playing");
+            _player.Load();
             _player.Play();
             _hasPlayed = true;
             Trace("play-started");

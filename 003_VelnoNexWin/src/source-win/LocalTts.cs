@@ -51,7 +51,7 @@ internal static class LocalTts
                 var request = new
                 {
                     action = "speak", channel = key, text,
-                    requestId = key + "-" + Interlocked.Increment(ref runtime.RequestId),
+                    request_id = key + "-" + Interlocked.Increment(ref runtime.RequestId),
                     speed = Math.Clamp(settings.Speed, 0, 100),
                     volume = Math.Clamp(settings.Volume, 0, 100),
                     pitch = Math.Clamp(settings.Pitch, 0, 100),
@@ -92,7 +92,7 @@ internal static class LocalTts
                 var request = new
                 {
                     action = "speak", channel = key, text,
-                    requestId,
+                    request_id = requestId,
                     speed = Math.Clamp(settings.Speed, 0, 100),
                     volume = Math.Clamp(settings.Volume, 0, 100),
                     pitch = Math.Clamp(settings.Pitch, 0, 100),
