@@ -87,7 +87,7 @@ public static partial class UiKit
         mods.Add(KeyToken(k));
         return string.Join("+", mods);
     }
-    static string KeyToken(Key k)
+    internal static string KeyToken(Key k)
     {
         string t = k.ToString().ToUpperInvariant();
         if (t == "RETURN") t = "ENTER";
@@ -409,7 +409,7 @@ public static partial class UiKit
 
     /// <summary>查更新的唯一一次服务端提问（update_info）——启动、自动弹窗、手动检查全走这一处；
     /// 调用方自己看超时和异常，这里不兜。</summary>
-    static async Task<JsonElement> FetchUpdateInfoAsync()
+    internal static async Task<JsonElement> FetchUpdateInfoAsync()
     {
         var body = JsonSerializer.Serialize(new {
             act = "update_info",

@@ -326,6 +326,25 @@ public static partial class UiPage
                 monthCombo.SelectedItem = monthCombo.Items.Contains(wantMonth) ? wantMonth : null;
                 dayCombo.SelectedItem = dayCombo.Items.Contains(wantDay) ? wantDay : null;
                 var lastBirthdayValue = birthdayValue();
+                // 当前值：展示状态|年|月|日，没变就不重复提交
+                string birthdayValue() => showCombo.SelectedIndex + "|" + yearCombo.Text + "|" + monthCombo.Text + "|" + dayCombo.Text;
+                void update() => save();
+                void save()
+                {
+                    var current = birthdayValue();
+                    if (current == lastBirthdayValue) return;
+                    if (showCombo.SelectedIndex != 0)
+                    {
+                        lastBirthdayValue = current;
+                        if (act.Length > 0) UiKit.GoOrRun(act, JsonSerializer.Serialize(new { show = "0", year = yearCombo.Text, month = monthCombo.Text, day = dayCombo.Text }), say);
+                        return;
+                    }
+                    // 展示时只提交完整且存在的日期
+                    if (!int.TryParse(yearCombo.Text, out var year) || !int.TryParse(monthCombo.Text, out var month) || !int.TryParse(dayCombo.Text, out var day)
+                        || year < 1900 || year > thisYear || month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(year, month)) return;
+                    lastBirthdayValue = current;
+                    if (act.Length > 0) UiKit.GoOrRun(act, JsonSerializer.Serialize(new { show = "1", year = year.ToString(), month = month.ToString(), day = day.ToString() }), say);
+                }
                 var datePanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), Visibility = showCombo.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed };
                 yearCombo.Margin = new Thickness(0, 0, 6, 0); monthCombo.Margin = new Thickness(0, 0, 6, 0);
                 datePanel.Children.Add(yearCombo); datePanel.Children.Add(monthCombo); datePanel.Children.Add(dayCombo);
@@ -479,7 +498,7 @@ public static partial class UiPage
                     if (meta.Length > 0) text_col.Children.Add(new TextBlock { Text = meta, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = UiKit.Tb("TextMuted"), Margin = new Thickness(0, 2, 0, 0) });
                     Grid.SetColumn(text_col, 1); content.Children.Add(text_col);
                     Button? action = null;
-                    var btn = UiKit.Str(r, "button"); var button_act = UiKit.Str(r, "button_act"); var button_params = r.TryGetProperty("button_params", out var bp) && bp.ValueKind == JsonValueKind.Object ? bp.GetRawText() : ""; var bs = ResolveLocalAppButton(r, btn, button_act, button_params, btn, text); btn = bs.Text; button_act = bs.Action; button_params = bs.Params;
+                    var btn = UiKit.Str(r, "button"); var button_act = UiKit.Str(r, "button_act"); var button_params = r.TryGetProperty("button_params", out var bp) && bp.ValueKind == JsonValueKind.Object ? bp.GetRawText() : ""; var bs = ResolveLocalAppButton(r, btn, button_act, button_params, btn, text); btn = bs.Text; button_act = bs.Act; button_params = bs.Prm;
                     ListBoxItem item = null!;
                     if (btn.Length > 0)
                     {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using VelnoNex.Common;
 
 namespace VelnoNex.Win;
 

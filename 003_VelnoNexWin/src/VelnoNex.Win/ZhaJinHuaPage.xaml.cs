@@ -70,14 +70,14 @@ public partial class ZhaJinHuaPage : Page
             $"{tag}?mode={Uri.EscapeDataString(_mode)}&name={Uri.EscapeDataString(_name)}&gender={Uri.EscapeDataString(SessionState.Gender)}",
             Dispatcher,
             OnWs,
-            onDisconnected: why =>
+            onClosed: why =>
             {
                 _disconnected = true;
                 try { CloseMenu(); } catch { }
                 Render();
                 Say(why + "。按退格键返回，再重新进来（这一局作废，不结算）");
             },
-            onReconnected: () =>
+            onReconnect: () =>
             {
                 _disconnected = false;
                 Render();

@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using VelnoNex.Win;
-using static VelnoNex.Win.UiStyle;
 
 namespace VelnoNex.Win
 {

@@ -188,7 +188,7 @@ public static class Nav
 
     /// <summary>按返回数据里的 nav 指令执行 replace / push / back。
     /// fallbackRoute 是本次请求的路由；data.nav 若给了 route 则以 nav 为准。</summary>
-    public static void ApplyNav(System.Text.Json.JsonElement data, string fallbackRoute, int loginDepth = -1)
+    public static void ApplyNav(System.Text.Json.JsonElement data, string fallbackRoute = "", int loginDepth = -1)
     {
         if (RootFrame == null) return;
         var route = fallbackRoute ?? "";

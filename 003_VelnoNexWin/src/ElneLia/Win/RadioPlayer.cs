@@ -64,7 +64,7 @@ public static class RadioPlayer
     static bool IsCurrent(CancellationTokenSource cts) => ReferenceEquals(_cts, cts);
 
     /// <summary>ffmpeg.exe 路径：先找程序目录下的 decoder\ffmpeg.exe，没有就退回 LocalAppData。</summary>
-    static string? FindFfmpeg()
+    internal static string? FindFfmpeg()
     {
         var v = Path.Combine(AppContext.BaseDirectory, "decoder", "ffmpeg.exe");
         if (File.Exists(v)) return v;
@@ -398,10 +398,9 @@ public static class RadioPlayer
         if (!IsCurrent(cts)) return;
         TearDownOutput();
 
-        _buffer = new BufferedWaveProvider(new WaveFormat(OutRate, 16, OutChannels))
+        _buffer = new BufferedWaveProvider(new WaveFormat(OutRate, 16, OutChannels), TimeSpan.FromSeconds(10))
         {
             DiscardOnBufferOverflow = true,
-            BufferDuration = TimeSpan.FromSeconds(10),
         };
         // Volume 置 1.0（增益已经在 ApplyGain 里乘过）
         _out = new WaveOutEvent { Volume = 1f };

@@ -454,12 +454,33 @@ public static class UiAnim
     /// brush strings and color strings (#AARRGGBB/#RRGGBB, WPF color names)
     /// resolve; anything else -> <paramref name="dft"/> (the caller decides
     /// whether that means transparent or the native default).</summary>
-    public static Brush? Color(string? v, Brush? dft)
+    public static Brush? Color(string? v, Brush? dft = null)
     {
         if (string.IsNullOrWhiteSpace(v)) return dft;
         try { var br = Application.Current?.TryFindResource(v) as Brush; if (br != null) return br; } catch { }
         try { var br = new BrushConverter().ConvertFromString(v) as Brush; if (br != null) return br; } catch { }
         try { return new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString(v!)); } catch { }
         return dft;
+    }
+
+    /// <summary>两把画刷之间的过渡色：t=0 是 a，t=1 是 b；不是纯色刷时过半就换成 b。</summary>
+    public static Brush? Color(Brush? a, Brush? b, double t)
+    {
+        if (t <= 0 || t >= 1 || a is not SolidColorBrush ca || b is not SolidColorBrush cb) return t < 0.5 ? a : b;
+        byte mix(byte x, byte y) => (byte)Math.Round(x + (y - x) * t);
+        return new SolidColorBrush(System.Windows.Media.Color.FromArgb(mix(ca.Color.A, cb.Color.A), mix(ca.Color.R, cb.Color.R), mix(ca.Color.G, cb.Color.G), mix(ca.Color.B, cb.Color.B)));
+    }
+
+    /// <summary>from→to 逐帧调用 step（时长取 anim 组 focus_ms；动效关了直接给终值）；owner 卸载时停下。</summary>
+    public static void Animate(double from, double to, Action<double> step, FrameworkElement? owner = null)
+    {
+        var ms = UiKit.AnimMs("focus_ms");
+        if (ms <= 0) { step(to); return; }
+        int steps = Math.Max(2, Math.Min(30, (int)(ms / 16))), i = 0;
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ms / steps) };
+        timer.Tick += (_, _) => { i++; step(from + (to - from) * i / steps); if (i >= steps) timer.Stop(); };
+        if (owner != null) owner.Unloaded += (_, _) => timer.Stop();
+        step(from);
+        timer.Start();
     }
 }

@@ -13,8 +13,14 @@ public static class ApiClient
     public static string LastMsg { get; private set; } = "";
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan }; // 超时改按 action 逐次传
 
-    public static async Task<JsonElement> Call(string action, object? prms = null, int timeoutSeconds = 15, bool applySideEffects = true)
+    // quiet/silent：不播报回包里的话；statusUpdates：记 LastMsg；requireAuth：没登录直接失败；
+    // retry/allowBusyRetry：连不上/服务器忙时重试；playSound：没 sound_auto 也播回包音效；long_：长超时；timeoutSec 同 timeoutSeconds
+    public static async Task<JsonElement> Call(string action, object? prms = null, int timeoutSeconds = 15, bool applySideEffects = true,
+        bool quiet = false, bool silent = false, bool statusUpdates = true, bool requireAuth = false, bool retry = true, bool allowBusyRetry = true,
+        bool playSound = false, bool long_ = false, int? timeoutSec = null)
     {
+        if (requireAuth && (string.IsNullOrEmpty(SessionState.GameName) || SessionState.GameName == "游客"))
+            throw new ApiException("请先登录");
         JsonObject bodyP;
         try
         {
@@ -46,7 +52,7 @@ public static class ApiClient
         var bodyStale = JsonSerializer.Serialize(new Dictionary<string, object?> { ["action"] = action, ["params"] = bodyP });
         var content = new StringContent(bodyStale, System.Text.Encoding.UTF8, "application/json");
 
-        HttpResponseMessage? res = null; int secs = Math.Max(5, timeoutSeconds);
+        HttpResponseMessage? res = null; int secs = Math.Max(long_ ? 60 : 5, timeoutSec ?? timeoutSeconds);
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(secs)))
         {
             for (int attempt = 0; ; attempt++)
@@ -62,7 +68,8 @@ public static class ApiClient
                 }
                 catch (Exception e)
                 {
-                    if (attempt < 2) { try { await Task.Delay(1200, cts.Token); } catch { } if (!cts.IsCancellationRequested) continue; }
+                    // 服务器回了错误状态码算「忙」，其余算连不上
+                    if (attempt < 2 && (e is HttpRequestException { StatusCode: not null } ? allowBusyRetry : retry)) { try { await Task.Delay(1200, cts.Token); } catch { } if (!cts.IsCancellationRequested) continue; }
                     var er = e.Message;
                     if (er.Contains("不知道这样的主机") || er.Contains("No such host") || er.Contains("Name or service not known"))
                         er = "域名解析不了（DNS 抽风）。等几秒再试；还不行就把电脑的 DNS 换成 223.5.5.5";
@@ -75,16 +82,16 @@ public static class ApiClient
         if (root.TryGetProperty("code", out var c) && c.GetInt32() == 0 &&
             root.TryGetProperty("data", out var data))
         {
-            LastMsg = root.TryGetProperty("msg", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() ?? "" : "";
+            if (statusUpdates) LastMsg = root.TryGetProperty("msg", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() ?? "" : "";
 
             if (applySideEffects)
             {
-                var pageTts = UsesPageTts(action);
+                var pageTts = quiet || silent || UsesPageTts(action);
                 var disp = System.Windows.Application.Current?.Dispatcher;
                 if (disp != null && !disp.CheckAccess())
-                    disp.Invoke(() => ApplySideEffects(data, pageTts));
+                    disp.Invoke(() => ApplySideEffects(data, pageTts, playSound));
                 else
-                    ApplySideEffects(data, pageTts);
+                    ApplySideEffects(data, pageTts, playSound);
             }
 
             return data.Clone();
@@ -271,7 +278,7 @@ public static class ApiClient
         else Sound.PlayPlayer(key);
     }
 
-    private static void ApplySideEffects(JsonElement data, bool suppressVoice)
+    private static void ApplySideEffects(JsonElement data, bool suppressVoice, bool playSound = false)
     {
         static string S(JsonElement e, string k)
             => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(k, out var p)
@@ -319,7 +326,7 @@ public static class ApiClient
                 catch { }
             }
             if (data.TryGetProperty("radio", out var radio) && radio.ValueKind == JsonValueKind.Object) PlayerFocus.Handle(radio);  // 电台操作器
-            if (data.TryGetProperty("sound_auto", out var sa2) && UiKit.Truthy(sa2)) PlaySfxVoice(data, suppressVoice);                // 声效层：录什么服务器就播什么
+            if (playSound || data.TryGetProperty("sound_auto", out var sa2) && UiKit.Truthy(sa2)) PlaySfxVoice(data, suppressVoice);                // 声效层：录什么服务器就播什么
             // Skin / AssetPack / Theme / Notice / Hotkeys 活化；非法数据必须跳过，不能清空当前状态。
             UiKit.ApplyUiTexts(data);
             AssetPack.StartOnce();

@@ -51,7 +51,7 @@ public partial class ForumPostPage : Page
         Loaded += async (_, _) =>
         {
             var pos = ForumMem.GetPos(_pid);
-            _pendingIndex = pos.floorIndex;
+            _pendingIndex = pos.index;
             UiKit.ViewJump = ViewJumpTo;
             await LoadAsync(pos.page >= 1 ? pos.page : 1);
         };

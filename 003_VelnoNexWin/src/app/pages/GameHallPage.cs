@@ -61,7 +61,7 @@ public partial class GameHallPage : Page
                 return;                                  // 占位行：不处理
             e.Handled = true;
             _returnIndex = HallList.SelectedIndex;       // 返回时焦点回到刚才的分区
-            Nav.Go("hall_cat?category=" + item.Category);
+            Nav.Go("hall_cat?category=" + item.Category + "&name=" + Uri.EscapeDataString(item.Name));
         }
         else if (e.Key == Key.Back) { e.Handled = true; Nav.GoBack(); }
     }

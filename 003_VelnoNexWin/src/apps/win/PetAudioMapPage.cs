@@ -1,5 +1,10 @@
 using System.Text.Json;
-using VelnoNex.Core;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 
 namespace VelnoNex.Win;
 

@@ -156,7 +156,7 @@ public static partial class UiKit
         catch { return null; }
     }
 
-    public static int Style(string group, string key, int dft)
+    public static int Style(string group, string key, int dft = 0)
     {
         try
         {
@@ -167,7 +167,7 @@ public static partial class UiKit
         return dft;
     }
 
-    public static string StyleStr(string group, string key, string dft)
+    public static string StyleStr(string group, string key, string dft = "")
     {
         try
         {

@@ -1350,7 +1350,7 @@ public static partial class UiPage
                                 Width = fsize, Height = fsize
                             },
                             "image" => fsrc.Length > 0
-                                ? (Func<FrameworkElement?>)(() =>
+                                ? ((Func<FrameworkElement?>)(() =>
                                     {
                                         var img = new System.Windows.Controls.Image { Width = fsize, Height = fsize, Stretch = Stretch.Uniform };
                                         try
@@ -1364,7 +1364,7 @@ public static partial class UiPage
                                         }
                                         catch { }
                                         return img;
-                                    })()
+                                    }))()
                                 : (FrameworkElement?)null
                             ,
                             "text" => ftext.Length > 0

@@ -559,15 +559,18 @@ public partial class MainWindow
 
     public static bool OverlayOpen { get; private set; }
     public static bool OverlayBackNavigates { get; private set; }
+    public static bool OverlayAllowEsc { get; private set; } = true;   // false：Esc 交给弹层自己处理
     public static System.Windows.Media.Brush? OverlayScrim { get; set; }
 
     public static bool HidePageWhileOverlay { get; set; } = false;
 
-    public static void ShowOverlay(UIElement content, bool backNavigates = false)
+    // restoreBase：弹层盖住底下的页面（先藏起来），关弹层时再把它恢复出来
+    public static void ShowOverlay(UIElement content, bool backNavigates = false, bool allowEsc = true, bool restoreBase = false)
     {
         UiKit.RunOverlayCleanup();
         if (Application.Current?.MainWindow is not MainWindow mw) return;
         OverlayBackNavigates = backNavigates;
+        OverlayAllowEsc = allowEsc;
         mw.OverlayHost.Visibility = Visibility.Visible;
         try
         {
@@ -581,7 +584,7 @@ public partial class MainWindow
         {
             try { _focusBeforeOverlay = Keyboard.FocusedElement; } catch { }
             mw.RootFrame.IsEnabled = false;
-            if (HidePageWhileOverlay) { mw.RootFrame.Visibility = Visibility.Hidden; _pageHiddenByOverlay = true; }
+            if (HidePageWhileOverlay || restoreBase) { mw.RootFrame.Visibility = Visibility.Hidden; _pageHiddenByOverlay = true; }
             OverlayOpen = true;
         }
         catch { }
@@ -601,6 +604,7 @@ public partial class MainWindow
             }
             OverlayOpen = false;
             OverlayBackNavigates = false;
+            OverlayAllowEsc = true;
         }
         catch { }
         if (Application.Current?.MainWindow is not MainWindow mw) return;
@@ -716,6 +720,7 @@ public partial class MainWindow
             {
                 // TextBox 里 Backspace 是删字，不关弹层
                 if (e.Key == System.Windows.Input.Key.Back && UiKit.InTextBox()) return;
+                if (e.Key == System.Windows.Input.Key.Escape && !OverlayAllowEsc) return;
                 e.Handled = true;
                 CloseOverlayForBack();
                 return;

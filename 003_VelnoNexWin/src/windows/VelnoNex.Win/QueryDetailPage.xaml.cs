@@ -52,7 +52,7 @@ namespace VelnoNex.Win
                 ("share_cl", "分享到冲浪社区"),
                 ("cancel", "取消"),
             }, key => _ = ShareAsync(key),
-               onCancel: () => BodyBox.Focus());
+               onClosed: () => BodyBox.Focus());
         }
 
         private async System.Threading.Tasks.Task ShareAsync(string key)

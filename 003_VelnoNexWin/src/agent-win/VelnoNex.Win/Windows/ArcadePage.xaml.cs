@@ -167,7 +167,7 @@ public partial class ArcadePage : Page
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        UiKit.RegisterLocal("menu", _ => _ = MenuAsync());
+        UiKit.RegisterLocal("menu", x => { _ = MenuAsync(); });
         if (UiKit.TryHotkey("arcade", e)) return;
 
         if (e.Key == Key.Tab) { e.Handled = true; return; } // 焦点锁在列表内

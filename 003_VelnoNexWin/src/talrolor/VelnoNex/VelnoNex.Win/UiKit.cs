@@ -135,10 +135,10 @@ namespace VelnoNex.Win
         static readonly HashSet<int> _sysIdx = new();
         static readonly string[] NAV_KEYS = { "UP", "DOWN", "LEFT", "RIGHT", "TAB", "ENTER", "SPACE", "BACK", "ESC", "HOME", "END", "PAGEUP", "PAGEDOWN", "APPS" };
 
-        static double StyleNumber<T>(string k, ref aba<T> a) where T : FrameworkElement => UiKit.Style(a.group, k, 0);
-        static void StyleBrush<T>(string k, Action<Brush> set, ref aba<T> a) where T : FrameworkElement
+        static double StyleNumber<T>(string k, string group) where T : FrameworkElement => UiKit.Style(group, k, 0);
+        static void StyleBrush<T>(string k, Action<Brush> set, string group) where T : FrameworkElement
         {
-            var v = StyleStr(a.group, k);
+            var v = StyleStr(group, k);
             if (v.Length == 0) return;
             Brush br = null;
             try { br = v[0] == '#' || v[0] == '＃' ? new BrushConverter().ConvertFromString(v) as Brush : Application.Current?.TryFindResource(v) as Brush; if (br == null) br = new BrushConverter().ConvertFromString(v) as Brush; } catch { }
@@ -252,7 +252,7 @@ namespace VelnoNex.Win
                         }
                         args = dict;
                     }
-                    var result = await ApiClient.Call(act, args ?? new ac(), 25, true);
+                    var result = await ApiClient.Call(act, args ?? new { }, 25, true);
                     owner.Render(result);
                     var text = Str(result, "text");
                     if (text.Length > 0) owner.say?.Invoke(text);
@@ -299,7 +299,7 @@ namespace VelnoNex.Win
                         }
                         args = dict;
                     }
-                    var result = await ApiClient.Call(act, args ?? new ac(), 25, true);
+                    var result = await ApiClient.Call(act, args ?? new { }, 25, true);
                     if (sysSound.Length > 0) Sound.PlaySystem(sysSound);
                     var text = Str(result, "text");
                     if (text.Length == 0 && ApiClient.UsesPageTts(act)) text = ApiClient.LastMsg;
