@@ -165,6 +165,14 @@ public static partial class UiKit
             return sp;
         }
         var tb = new TextBox { Text = dft };
+        // 给输入框设无障碍名字（优先 label，其次 a11y），Tag 记 key，按 edit 样式渲染
+        FrameworkElement Labeled(TextBox box, string a11y)
+        {
+            if (label.Length > 0) System.Windows.Automation.AutomationProperties.SetName(box, label); else if (a11y.Length > 0) System.Windows.Automation.AutomationProperties.SetName(box, a11y);
+            box.Tag = key;
+            Sk(box, "edit");
+            return box;
+        }
         if (type == "password")
         {
             var pb = new System.Windows.Controls.PasswordBox();

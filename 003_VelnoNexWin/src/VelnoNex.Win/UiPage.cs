@@ -138,7 +138,7 @@ public static partial class UiPage
                 b.BorderThickness = new Thickness(0);
                 b.HorizontalAlignment = HorizontalAlignment.Left; var buttonName = buttonSpec.Name;
                 try { AutomationProperties.SetName(b, buttonName); } catch { } var doClose = spec.TryGetProperty("close", out var cl) && UiKit.Truthy(cl);
-                b.Click += async (_, _) => { if (doClose) UiHost.CloseSurface(); else if (act.Length > 0) await SurfaceActionRunner.InvokeAsync(act, prm); else if (view.Length > 0) UiHost.Show(view); };
+                b.Click += (_, _) => { if (doClose) UiHost.CloseSurface(); else if (buttonSpec.Act.Length > 0) UiKit.GoOrRun(buttonSpec.Act, buttonSpec.Prm, say); else if (view.Length > 0) UiHost.Show(view); };
                 UiKit.PressFeedback(b);
                 Add(host, b, spec);
                 break;
@@ -218,7 +218,7 @@ public static partial class UiPage
                 };
                 KeyboardNavigation.SetTabNavigation(outer, KeyboardNavigationMode.Continue);
                 AutomationProperties.SetName(box, name.Length > 0 ? name : label);
-                if (key.Length > 0) inputs[key] = box;
+                box.Tag = key; if (key.Length > 0) inputs[key] = box;
                 box.KeyDown += (_, e) => { if (e.Key == Key.Enter && (!multi || (Keyboard.Modifiers & ModifierKeys.Shift) == 0)) { e.Handled = true; UiHost.SaveAndBack(); } };
                 AutomationProperties.SetHelpText(box, multi ? "按回车保存，Shift 加回车换行" : "按回车保存");
                 // Pill focus feedback: the ring follows focus INTO the field,
@@ -526,7 +526,7 @@ public static partial class UiPage
                                 card.Background = UiKit.Tb("CardBg");
                                 card.BorderBrush = borderBrush;
                             }
-                            if (button_act.Length > 0) SurfaceActionRunner.Invoke(button_act, button_params);
+                            if (button_act.Length > 0) UiKit.GoOrRun(button_act, button_params, say);
                             else UiKit.NavigateLocalAppButton(r, fallbackName: text);
                         };
                         Grid.SetColumn(action, 2); content.Children.Add(action);

@@ -162,6 +162,7 @@ public static class Nav
         while (RootFrame.CanGoBack) RootFrame.RemoveBackEntry();
         RootFrame.Navigate(new MainPage());
         Notifier.Start();
+        UiKit.StartPoll(MainWindow.Announce);
     }
 
     /// <summary>当前 back 栈里有几条历史（不含当前页）。</summary>
@@ -431,6 +432,7 @@ public static class Nav
                 return action.Length > 0 ? new DynamicPagePage(key, action) : null;
             case "query_hub": return new QueryPage(GetQuery(query, "parent"), GetQuery(query, "name"));
             case "query_detail": return new QueryDetailPage(GetQuery(query, "url"), GetQuery(query, "title"));
+            case "query_web": return new QueryDetailPage(GetQuery(query, "url"), GetQuery(query, "name"));
             case "query_result":
                 var extra = GetQuery(query, "extra");
                 if (extra.Length == 0)
@@ -493,6 +495,7 @@ public static class Nav
             case "ledger": return new LedgerPage();                   // 中奖记录
             case "member": return new MemberPage();
             case "diamond": return new DiamondPage();
+            case "premium": return new PremiumPage();
             case "about": return new AboutPage();
             case "update": return new UpdatePage();
             case "rules":

@@ -6,7 +6,7 @@ namespace VelnoNex.Win;
 public static partial class UiPage
 {
     // ---- input value / layout helpers --------------------------------------
-    static string Merge(string prm, string key, string value)
+    internal static string Merge(string prm, string key, string value)
     {
         // 原样透传到后端：用户填写的信息就是数据本身，不再套包装层。
         var d = new Dictionary<string, object?>();

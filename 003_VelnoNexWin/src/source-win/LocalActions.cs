@@ -64,6 +64,7 @@ public static class LocalActions
         Reg("player_set", _ => PlayerFocus.SetCurrent());
         Reg("player_music", _ => PlayerFocus.SwitchTo("music"));
         Reg("player_radio", _ => PlayerFocus.SwitchTo("radio"));
+        Reg("player_switch", _ => PlayerFocus.SwitchTo(PlayerFocus.Current == PlayerFocus.Music ? PlayerFocus.Radio : PlayerFocus.Music));
         Reg("ducking", _ => Ducking.Toggle());
 
         // —— 系统 ——

@@ -321,7 +321,7 @@ public static class ApiClient
                     var sid = S(mus, "src"); var title = S(mus, "title");
                     var song = new ScriptSources.Song { Id = S(mus, "id"), Title = title, Artist = S(mus, "artist"),
                         Raw = mus.TryGetProperty("raw", out var rw2) && rw2.ValueKind == JsonValueKind.String ? rw2.GetString() ?? "" : "" };
-                    if (sid.Length > 0) Task.Run(() => { try { var u = ScriptSources.Resolve(sid, song, "320k"); if (u != null) ScriptSources.Play(u, title); } catch { } });
+                    if (sid.Length > 0) Task.Run(() => { try { if (ScriptSources.Count == 0) ScriptSources.Sync(); var u = ScriptSources.Resolve(sid, song, "320k"); if (u != null) ScriptSources.Play(u, title); } catch { } });
                 }
                 catch { }
             }

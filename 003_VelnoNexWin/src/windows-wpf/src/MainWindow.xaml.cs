@@ -173,6 +173,7 @@ public partial class MainWindow
                 SessionState.GameName = savedUser;
                 _ = ForumClient.RefreshProfileAsync();
                 Notifier.Start();
+                UiKit.StartPoll(Announce);
                 RootFrame.Navigate(new MainPage());
                 StartupGate.MarkLoggedIn();
             }

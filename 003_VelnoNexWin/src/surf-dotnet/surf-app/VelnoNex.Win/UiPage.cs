@@ -119,7 +119,7 @@ public static partial class UiPage
         string p = JsonSerializer.Serialize(new System.Collections.Generic.Dictionary<string, string>
         {
             ["path"] = launch,
-            ["title"] = openLabel,
+            ["name"] = openLabel,
         });
         return (inst, "@open_local_app", p, inst);
     }
