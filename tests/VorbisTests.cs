@@ -42,7 +42,7 @@ public class VorbisTests
         Assert.Equal(0, r.Position % r.WaveFormat.BlockAlign);
         var rest = new MemoryStream();
         r.CopyTo(rest);
-        Assert.Equal(r.Length - (r.Length / 2 + 3) / 8 * 8, rest.Length);
+        Assert.Equal(r.Length - (r.Length / 2 + 3) / r.WaveFormat.BlockAlign * r.WaveFormat.BlockAlign, rest.Length);
         Assert.Equal(r.Length, r.Position);
 
         r.Position = 0;                                      // AudioBus loop

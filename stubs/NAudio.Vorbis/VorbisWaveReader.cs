@@ -8,12 +8,14 @@ namespace NAudio.Vorbis;
 
 public sealed class VorbisWaveReader : WaveStream
 {
-    private readonly NVorbis.VorbisReader _reader;
+    private readonly string _path;
+    private NVorbis.VorbisReader _reader;
     private readonly WaveFormat _format;
     private float[] _buffer = Array.Empty<float>();
 
     public VorbisWaveReader(string path)
     {
+        _path = path;
         _reader = new NVorbis.VorbisReader(path);
         _format = WaveFormat.CreateIeeeFloatWaveFormat(_reader.SampleRate, _reader.Channels);
     }
@@ -25,7 +27,13 @@ public sealed class VorbisWaveReader : WaveStream
     public override long Position
     {
         get => _reader.SamplePosition * _format.BlockAlign;
-        set => _reader.SamplePosition = Math.Clamp(value / _format.BlockAlign, 0, _reader.TotalSamples);
+        set
+        {
+            // NVorbis 0.10.5 cannot seek back to the start: on a fresh reader it throws, and on a stream
+            // whose audio sits in one page it drops the first 512 frames. Rewinding (the loop case) reopens the file.
+            if (value <= 0) { _reader.Dispose(); _reader = new NVorbis.VorbisReader(_path); return; }
+            _reader.SamplePosition = Math.Clamp(value / _format.BlockAlign, 0, _reader.TotalSamples);
+        }
     }
 
     public override int Read(byte[] buffer, int offset, int count)
