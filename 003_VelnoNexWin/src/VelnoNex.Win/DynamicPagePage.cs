@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -44,14 +43,7 @@ public class DynamicPagePage : Page, IFocusablePage
             if (title.Length > 0) Title = title;
             _body.Children.Add(UiPage.Build(spec, MainWindow.Announce));
             // 只有文字没有可操作控件的页：和 UiKit.ShowPage 一样挂一个看不见的列表，让读屏能逐条读到。
-            var reads = UiPage.AutoFocusItems(spec);
-            if (reads.Count > 0)
-            {
-                var list = new ListBox { Height = 1, Opacity = 0, BorderThickness = new Thickness(0) };
-                foreach (var r in reads) list.Items.Add(r.Label);
-                AutomationProperties.SetName(list, Title);
-                _body.Children.Add(list);
-            }
+            UiKit.BuildHiddenFocusList(_body, spec);
         }
         catch (Exception ex)
         {

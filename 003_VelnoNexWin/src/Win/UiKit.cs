@@ -149,7 +149,7 @@ namespace VelnoNex.Win
             }
         }
 
-        private static ListBox? BuildHiddenFocusList(Panel root, JsonElement spec)
+        internal static ListBox? BuildHiddenFocusList(Panel root, JsonElement spec)
         {
             var specified = new List<(string Name, string Target)>();
             if (spec.TryGetProperty("focus_items", out var fv) && fv.ValueKind == JsonValueKind.Array)
