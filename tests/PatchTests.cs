@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using VelnoNex.Win;
 using Xunit;
+using static Program.Tests.UpdaterTests;
 namespace Program.Tests;
 // 客户端的补丁一半（PatchInstaller / PatchCompletion，源文件链接进来），本地数据目录指向临时文件夹。
 public sealed class PatchTests : IDisposable
@@ -38,7 +38,7 @@ public sealed class PatchTests : IDisposable
     // 真正的更新程序从 PatchInstaller 拷出的 runner 里跑；这里不退出也不重启，换成临时安装目录
     job["appDir"] = app; job["parentPid"] = 0; job["restart"] = false;
     File.WriteAllText(jobPath, job.ToJsonString());
-    Assert.Equal(0, RunUpdater(jobPath));
+    Assert.Equal(0, RunUpdater(Path.GetDirectoryName(jobPath)!, jobPath, Local));
     Assert.Equal("new", Read(app, "a.txt")); Assert.Equal("added", Read(app, "sub/b.txt")); Assert.Equal("keep", Read(app, "keep.txt"));
     Assert.False(File.Exists(Path.Combine(app, "old.txt"))); Assert.False(File.Exists(Path.Combine(app, "patch.done")));
     Assert.False(Directory.Exists(stage)); Assert.False(File.Exists(pkg));
@@ -60,15 +60,5 @@ public sealed class PatchTests : IDisposable
     Assert.Equal("a", PatchCompletion.LatestAppliedId());
   }
 
-  private static void Put(string dir, string rel, string text) { var p = Path.Combine(dir, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)!); File.WriteAllText(p, text); }
   private static string Read(string dir, string rel) => File.ReadAllText(Path.Combine(dir, rel));
-  private int RunUpdater(string job)
-  {
-    var runner = Path.GetDirectoryName(job)!;
-    var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { WorkingDirectory = runner, UseShellExecute = false, ArgumentList = { Path.Combine(runner, "SurfUpdater.dll"), "--job", job, "--headless" } };
-    psi.Environment["XDG_DATA_HOME"] = Local;
-    using var p = Process.Start(psi)!;
-    Assert.True(p.WaitForExit(60000), "更新程序没有结束");
-    return p.ExitCode;
-  }
 }

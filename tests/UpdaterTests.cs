@@ -71,7 +71,7 @@ public sealed class UpdaterTests : IDisposable
     Assert.True(Directory.Exists(Stage));
   }
 
-  private static void Put(string dir, string rel, string text) { var p = Path.Combine(dir, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)!); File.WriteAllText(p, text); }
+  internal static void Put(string dir, string rel, string text) { var p = Path.Combine(dir, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)!); File.WriteAllText(p, text); }
   private string Read(string rel) => File.ReadAllText(Path.Combine(App, rel));
   private static string Sha(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
   private static string Snapshot(string dir) => string.Join("\n", Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f) + "=" + Sha(File.ReadAllBytes(f))).Order());
@@ -97,11 +97,12 @@ public sealed class UpdaterTests : IDisposable
     return path;
   }
   // 在更新程序自己的输出目录里运行它，libzstd.dll 就在旁边。
-  private int Run(string job)
+  private int Run(string job) => RunUpdater(UpdaterDir(), job, Path.Combine(_root, "local"));
+  // 在 dir 里以 --headless 运行 SurfUpdater.dll，本地数据目录是 localData；返回退出码。
+  internal static int RunUpdater(string dir, string job, string localData)
   {
-    var dir = UpdaterDir();
     var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { WorkingDirectory = dir, UseShellExecute = false, ArgumentList = { Path.Combine(dir, "SurfUpdater.dll"), "--job", job, "--headless" } };
-    psi.Environment["XDG_DATA_HOME"] = Path.Combine(_root, "local");
+    psi.Environment["XDG_DATA_HOME"] = localData;
     using var p = Process.Start(psi)!;
     Assert.True(p.WaitForExit(60000), "更新程序没有结束");
     return p.ExitCode;
