@@ -166,13 +166,7 @@ public static partial class UiKit
         }
         var tb = new TextBox { Text = dft };
         // 给输入框设无障碍名字（优先 label，其次 a11y），Tag 记 key，按 edit 样式渲染
-        FrameworkElement Labeled(TextBox box, string a11y)
-        {
-            if (label.Length > 0) System.Windows.Automation.AutomationProperties.SetName(box, label); else if (a11y.Length > 0) System.Windows.Automation.AutomationProperties.SetName(box, a11y);
-            box.Tag = key;
-            Sk(box, "edit");
-            return box;
-        }
+        FrameworkElement Labeled(TextBox box, string a11y) => new LabeledBox { label = label, key = key, text = box }.Prepare(box, a11y);
         if (type == "password")
         {
             var pb = new System.Windows.Controls.PasswordBox();

@@ -233,33 +233,7 @@ public static partial class UiKit
         closeBtn.Click += (_, _) => win.Close();
         panel.Children.Add(closeBtn);
         win.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        // 正文 + 一排行按钮；点行按钮把动作交后端，回来的料重画本窗
-        void FillBodyRows(JsonElement data)
-        {
-            body.Text = Str(data, "text");
-            rowHost.Children.Clear();
-            foreach (var row in Rows(data))
-            {
-                var btn = new Button { Content = row.Text, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
-                Sk(btn, "subwindow_row_button");
-                AutomationProperties.SetName(btn, row.Text);
-                string act = row.Act, prm = row.Params;
-                btn.Click += async (_, _) =>
-                {
-                    if (act.Length == 0) return;
-                    try
-                    {
-                        var result = await ApiClient.Call(act, ArgsOf(prm) ?? new { }, 25, true);
-                        FillBodyRows(result);
-                        var text = Str(result, "text");
-                        if (text.Length > 0) say?.Invoke(text);
-                    }
-                    catch (Exception ex) { say?.Invoke("这一步没成：" + ex.Message); }
-                };
-                rowHost.Children.Add(btn);
-            }
-        }
-        FillBodyRows(w);
+        new SubWindowScope { win = win, body = body, rowHost = rowHost, say = say }.Render(w);   // 正文 + 一排行按钮；点行按钮把动作交后端，回来的料重画本窗
         if (Truthy(Get(w, "esc_closes")) || !w.TryGetProperty("esc_closes", out _))
             win.PreviewKeyDown += (_, e) =>
             {
@@ -292,20 +266,7 @@ public static partial class UiKit
         string title = Str(m, "title");
         var rows = new System.Collections.Generic.List<(string Id, string Label)>();
         for (int i = 0; i < spec.Count; i++) rows.Add((i.ToString(), spec[i].text));
-        BottomMenuControl.Show(title.Length > 0 ? title : "选择", rows, async id =>
-        {
-            int i = int.TryParse(id, out var ix) ? ix : -1; if (i < 0 || i >= spec.Count) return;
-            var s = spec[i];
-            if (s.view.Length > 0 && ViewJump != null) { ViewJump(s.view); return; }
-            // act 优先：按钮自带动作就别再交调用方
-            if (s.act.Length > 0)
-            {
-                await RunAct(s.act, s.paramsJson, say);
-                if (afterPick != null) await afterPick(s.act);
-                return;
-            }
-            onPickJson?.Invoke(s.paramsJson);
-        }, null);
+        BottomMenuControl.Show(title.Length > 0 ? title : "选择", rows, new PickScope { spec = spec, onPickJson = onPickJson, say = say, afterPick = afterPick }.OnPick, null);
     }
 
     public static void ApplyOverlay(JsonElement data)
