@@ -9,8 +9,8 @@ public static partial class UiKit
 {
     // ---------------- 表单控件的上下文 / 地址 ----------------
 
-    /// <summary>盖在表单控件 Tag 上的上下文：提交时靠它找回动作、参数、视图和 Tab 序。</summary>
-    internal sealed record FormStamp(string Act, string Prm, string View, int Tab);
+    /// <summary>盖在表单控件 Tag 上的上下文：提交时靠它找回动作、参数、视图和 Tab 序；上屏（UiPage.Add）时再记下格子的作用域。</summary>
+    internal sealed record FormStamp(string Act, string Prm, string View, int Tab) { public string Scope { get; init; } = ""; }
 
     public static void StampCtx(FrameworkElement el, string act, string prm, string view, int tab) => el.Tag = new FormStamp(act, prm, view, tab);
 

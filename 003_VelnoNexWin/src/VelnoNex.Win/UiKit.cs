@@ -207,6 +207,7 @@ public static partial class UiKit
         {
             for (DependencyObject? o = Keyboard.FocusedElement as DependencyObject; o != null; o = VisualTreeHelper.GetParent(o))
                 if (o is FrameworkElement f && f.Tag is string t && t.StartsWith("scope:")) return t.Substring(6);
+                else if (o is FrameworkElement { Tag: FormStamp { Scope.Length: > 0 } fs }) return fs.Scope;
         } catch { }
         return "";
     }

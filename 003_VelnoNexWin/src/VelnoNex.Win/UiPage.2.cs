@@ -172,6 +172,7 @@ public static partial class UiPage
             case "md":
                 {
                     var md = new MdEditBox(SpecText(spec, "value", SpecText(spec, "default", "")), lab, UiKit.Num(spec, "height", 220));
+                    UiKit.StampCtx(md, act, prm, view, tab); Wire(md);
                     md.PreviewKeyDown += delegate (object s, KeyEventArgs e)
                     {
                         if ((e.Key == Key.Enter || e.Key == Key.Return) && (Keyboard.Modifiers & ModifierKeys.Shift) != 0)

@@ -112,7 +112,7 @@ public static partial class UiPage
             // Falls back to the node's "key" when no scope is declared.
             var scope = UiKit.Str(spec, "scope");
             if (scope.Length == 0) scope = UiKit.Str(spec, "key");
-            if (scope.Length > 0) el.Tag = "scope:" + scope;
+            if (scope.Length > 0) el.Tag = el.Tag is UiKit.FormStamp s ? s with { Scope = scope } : "scope:" + scope;   // 表单控件的上下文留着，作用域记在里面
         }
         catch { }
         host.Children.Add(el);
