@@ -103,7 +103,8 @@ public sealed class QueryResultPage : Page, IFocusablePage
         if (e.Key != Key.Enter || _list.SelectedItem is not Item it) return;
         e.Handled = true;
         _returnIndex = _list.SelectedIndex;
-        if (it.Act.Length > 0) UiKit.GoOrRun(it.Act, it.Params, MainWindow.Announce);
+        if (it.Act.StartsWith("query_result?")) Nav.GoForce(it.Act);   // 结果里再开一层结果：同类页也要压进去（同 QueryPage 的嵌套分类）
+        else if (it.Act.Length > 0) UiKit.GoOrRun(it.Act, it.Params, MainWindow.Announce);
         else if (it.Url.Length > 0)
             Nav.Go("query_detail?url=" + Uri.EscapeDataString(it.Url) + "&title=" + Uri.EscapeDataString(it.Name));
     }
