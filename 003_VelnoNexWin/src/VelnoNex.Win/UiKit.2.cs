@@ -329,7 +329,8 @@ public static partial class UiKit
             }
             sb.Append("rd /s /q \"" + tempDir + "\"\r\n");
             sb.Append("del \"%~f0\"\r\n");
-            // cmd 按本机 OEM 代码页读没有 BOM 的文件，所以按这个代码页写
+            // cmd 按本机 OEM 代码页读没有 BOM 的文件，所以按这个代码页写（936/437 这些代码页要先登记才拿得到）
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var encoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
             File.WriteAllText(bat, sb.ToString(), encoding);
             Diag.Process.Start(new Diag.ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = Diag.ProcessWindowStyle.Hidden });

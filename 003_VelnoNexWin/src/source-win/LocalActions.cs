@@ -91,6 +91,7 @@ public static class LocalActions
         Reg("open_browser", p =>
         {
             var url = StrOf(p, "url");
+            if (url.Length == 0 && Uri.IsWellFormedUriString(p, UriKind.Absolute)) url = p;   // 也认直接给的网址（Md 链接、「用浏览器打开」按钮）
             if (url.Length == 0) return;
             try
             {

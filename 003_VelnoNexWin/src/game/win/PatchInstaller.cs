@@ -28,6 +28,7 @@ internal static class PatchInstaller
         Process.Start(new ProcessStartInfo(Path.Combine(runner, "SurfUpdater.exe"), "--job \"" + job + "\"")
         {
             UseShellExecute = true,
+            Verb = "runas",   // 要覆盖 Program Files 里的安装目录；它重启主程序时再降回普通权限
             WorkingDirectory = runner
         });
         // 更新程序已经接手：新版本第一次打开主窗口时凭它报「已启动」（runner 目录名就是补丁 id）

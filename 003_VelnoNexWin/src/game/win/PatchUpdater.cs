@@ -9,7 +9,7 @@ namespace VelnoNex.Win;
 /// </summary>
 internal static class PatchUpdater
 {
-    /// <summary>启动时查一次：有补丁就交给下载器（装好后程序自己退出重启），返回 true；没有补丁或查不到返回 false。</summary>
+    /// <summary>启动时查一次：有补丁就交给下载器（接手后程序自己退出，不会回到这里）；没有补丁、查不到或没装上都返回 false，照常放行启动。</summary>
     public static async Task<bool> CheckAndApplyAsync()
     {
         try
@@ -18,7 +18,7 @@ internal static class PatchUpdater
             UiKit.UpdateCheckLog("补丁检查：" + (d is null ? "没有补丁" : "有补丁 " + UiKit.Str(d.Value, "patch_id")));
             if (d is null) return false;
             await Install(d.Value, null);
-            return true;
+            return false;
         }
         catch (Exception ex)
         {
