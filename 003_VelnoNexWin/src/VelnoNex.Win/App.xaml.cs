@@ -19,6 +19,12 @@ public partial class App : Application
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         }
         catch { }
+        if (e.Args.Length > 0 && e.Args[0] == "--test-play")   // 隔离自检：只试 BASS 放一条（可给地址），结果弹出来念，不占单实例、不开主窗口
+        {
+            MessageBox.Show(MusicPlayer.SelfTest(e.Args.Length > 1 ? e.Args[1] : ""), "--test-play");
+            Shutdown();
+            return;
+        }
         SingleInstance.Acquire();
         if (SingleInstance.IsSecond) { Shutdown(); return; }
         base.OnStartup(e);

@@ -12,6 +12,8 @@ public static class GlobalKeys
     const int WH_KEYBOARD_LL = 13;
     const int WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
     const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
+    const byte VK_MASK = 0xE8;   // 没分配用途的键：垫在 Alt/Win 松开之前，系统就不当它是单按
+    const uint KEYEVENTF_KEYUP = 2;
 
     delegate nint HookProc(int code, nint wParam, nint lParam);
 
@@ -26,6 +28,9 @@ public static class GlobalKeys
 
     [DllImport("user32.dll")]
     static extern short GetAsyncKeyState(int vk);
+
+    [DllImport("user32.dll")]
+    static extern void keybd_event(byte vk, byte scan, uint flags, nint extra);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     static extern nint GetModuleHandle(string? name);
@@ -71,10 +76,15 @@ public static class GlobalKeys
     {
         try
         {
-            if (code >= 0 && (wParam == WM_KEYDOWN || wParam == WM_SYSKEYDOWN))
+            if (code >= 0 && !UiKit.HotkeyCaptureActive && (wParam == WM_KEYDOWN || wParam == WM_SYSKEYDOWN))   // 正在录快捷键：键全留给录入框
             {
                 string combo = ComboOf(Marshal.ReadInt32(lParam));   // KBDLLHOOKSTRUCT 头一个字段就是 vkCode
-                if (combo.Length > 0 && _combos.Contains(combo) && UiKit.HandleGlobalCombo(combo)) return 1;
+                if (combo.Length > 0 && _combos.Contains(combo) && UiKit.HandleGlobalCombo(combo))
+                {
+                    // 主键吃掉了，系统只看到 Alt/Win 单按单放：会开菜单栏或开始菜单，先垫一个空键
+                    if (Down(VK_MENU) || Down(VK_LWIN) || Down(VK_RWIN)) { keybd_event(VK_MASK, 0, 0, 0); keybd_event(VK_MASK, 0, KEYEVENTF_KEYUP, 0); }
+                    return 1;
+                }
             }
         }
         catch { }

@@ -71,6 +71,14 @@ public static class LocalActions
         Reg("check_patch", _ => PatchUpdater.CheckManualAsync(MainWindow.Announce));
         Reg("check_update", _ => UiKit.CheckUpdateManualAsync(MainWindow.Announce));
         Reg("exit", _ => MainWindow.RequestExit());
+        Reg("self_test", _ => Task.Run(() =>   // 自检报告：各部分的自检一项一行，记进日志再念出来（要连服务端的几项会等一会）
+        {
+            var report = string.Join("\n", UiKit.DebugTableSummary, UiKit.SelfTestKeys(), UiKit.SelfTestTable(ApiClient.GameBase),
+                LocalTts.SelfTest(true), ScreenReader.SelfTest(true), AudioCfg.SelfTest(ApiClient.GameBase), PlayMode.SelfTest(),
+                PlayerFocus.SelfTest(), Ducking.SelfTest(), ScriptSources.SelfTest(), MusicCache.Stats());
+            Logs.W("selftest", report);
+            MainWindow.Announce(report);
+        }));
 
         // —— 打开本机 app ——
         Reg("open_local_app", p => InstalledAppLocator.Open(p));

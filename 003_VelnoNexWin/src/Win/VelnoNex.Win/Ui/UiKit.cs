@@ -64,8 +64,8 @@ public static partial class UiKit
         AutomationProperties.SetName(me, title.Length > 0 ? title : UiT("media", "媒体"));
         // 音效响起时把媒体声压低
         double userVol = 0.8; bool mediaClosed = false;
-        Ducking.Attach(() => !mediaClosed && me.Volume > 0,
-            level => { if (!mediaClosed) me.Volume = userVol * level; },
+        Ducking.Attach(() => !mediaClosed && me.Dispatcher.Invoke(() => me.Volume > 0),   // 闪避在后台线程里问，音量得回界面线程读写
+            level => { if (!mediaClosed) me.Dispatcher.InvokeAsync(() => me.Volume = userVol * level); },
             () => !mediaClosed);
         Ducking.Start();
         var time = new TextBlock { Text = "0:00 / 0:00" };
