@@ -64,7 +64,8 @@ public static partial class UiKit
         AutomationProperties.SetName(me, title.Length > 0 ? title : UiT("media", "媒体"));
         // 音效响起时把媒体声压低
         double userVol = 0.8; bool mediaClosed = false;
-        Ducking.Attach(() => !mediaClosed && me.Dispatcher.Invoke(() => me.Volume > 0),   // 闪避在后台线程里问，音量得回界面线程读写
+        // 闪避在后台线程里问（还攥着它的锁），音量得回界面线程读写；读的那一下限时，界面线程正等那把锁时不会卡死
+        Ducking.Attach(() => !mediaClosed && me.Dispatcher.Invoke(() => me.Volume > 0, DispatcherPriority.Send, CancellationToken.None, TimeSpan.FromMilliseconds(200)),
             level => { if (!mediaClosed) me.Dispatcher.InvokeAsync(() => me.Volume = userVol * level); },
             () => !mediaClosed);
         Ducking.Start();
