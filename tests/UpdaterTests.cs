@@ -50,6 +50,16 @@ public sealed class UpdaterTests : IDisposable
   }
 
   [Fact]
+  public void DeltaStepsNameTheFile()
+  {
+    var (baseData, target) = Versions();
+    File.WriteAllBytes(Path.Combine(App, "data.bin"), baseData);
+    Delta("data.bin", baseData, target, steps: true);
+    Assert.Equal(0, Run(Job("v1.0.6")));
+    Assert.Equal(target, File.ReadAllBytes(Path.Combine(App, "data.bin")));
+  }
+
+  [Fact]
   public void DeltaOnWrongBaseChangesNothing()
   {
     var (baseData, target) = Versions();
@@ -82,13 +92,14 @@ public sealed class UpdaterTests : IDisposable
     return (b, t);
   }
   // 用 zstd 以旧文件为字典做出增量，并写好 patch.delta。
-  private void Delta(string rel, byte[] baseData, byte[] target)
+  private void Delta(string rel, byte[] baseData, byte[] target, bool steps = false)
   {
     var work = Directory.CreateDirectory(Path.Combine(_root, "work")).FullName;
     File.WriteAllBytes(Path.Combine(work, "base"), baseData); File.WriteAllBytes(Path.Combine(work, "target"), target);
     var psi = new ProcessStartInfo("zstd") { ArgumentList = { "-q", "-f", "--patch-from=" + Path.Combine(work, "base"), Path.Combine(work, "target"), "-o", Path.Combine(Stage, rel + ".zst") } };
     using (var p = Process.Start(psi)!) { Assert.True(p.WaitForExit(60000)); Assert.Equal(0, p.ExitCode); }
-    File.WriteAllText(Path.Combine(Stage, "patch.delta"), JsonSerializer.Serialize(new { file = rel, delta = rel + ".zst", base_sha256 = Sha(baseData), target_sha256 = Sha(target), target_size = target.Length }));
+    var step = new { file = rel, delta = rel + ".zst", base_sha256 = Sha(baseData), target_sha256 = Sha(target), target_size = target.Length };
+    File.WriteAllText(Path.Combine(Stage, "patch.delta"), steps ? JsonSerializer.Serialize(new { steps = new[] { step } }) : JsonSerializer.Serialize(step));
   }
   private string Job(string id, int failAfter = 0, params string[] delete)
   {

@@ -22,6 +22,7 @@ internal static class DeltaPatch
             var root = doc.RootElement;
             string Str(string key) => root.TryGetProperty(key, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "" : "";
             string rel = Str("file");
+            if (rel.Length == 0 && !(root.TryGetProperty("deltas", out var rd) && rd.ValueKind == System.Text.Json.JsonValueKind.Array) && !(root.TryGetProperty("branches", out var rb) && rb.ValueKind == System.Text.Json.JsonValueKind.Array)) rel = ParseSteps(root)[0].File;
             string basePath = SafeTarget(appDir, rel);
             string outPath = SafeTarget(stageDir, rel);
             if (rel.Length == 0 || !System.IO.File.Exists(basePath)) throw new System.IO.FileNotFoundException("差分基准文件不存在");
