@@ -63,7 +63,13 @@ internal static class Program
     Log(id,"已发出启动请求，耗时 "+sw.ElapsedMilliseconds+"ms");
     var deadline=DateTime.UtcNow.AddSeconds(25);
     while(DateTime.UtcNow<deadline){if(File.Exists(startedFile)){Log(id,"收到主窗口启动标记，耗时 "+sw.ElapsedMilliseconds+"ms");return true;}Thread.Sleep(100);}
+    StopStarted(job.AppExe);
     return false;
+  }
+  private static void StopStarted(string exe)
+  {
+    var full=Path.GetFullPath(exe);
+    foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(full))){using(p){try{if(string.Equals(p.MainModule?.FileName,full,StringComparison.OrdinalIgnoreCase)){p.Kill(true);p.WaitForExit(10000);}}catch{}}}
   }
   private static bool TryStart(string exe)
   {
