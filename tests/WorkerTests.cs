@@ -32,6 +32,8 @@ public class WorkerTests
         Assert.Equal(70, state.GetProperty("pitch").GetInt32());
         Assert.Equal("Samantha", state.GetProperty("voice").GetString());
 
+        // A voice the engine cannot load leaves the current one speaking.
+        worker.Send(new { action = "voice", voice = "Nobody" });
         // A stop right after the first speak must not take the worker down.
         worker.Send(new { action = "speak", text = "hello", request_id = "default-1" });
         worker.Send(new { action = "stop" });

@@ -184,9 +184,10 @@ static class SurfTtsWorker {
     }
 
     private static bool CreateVoice(string voice) {
+        IntPtr created = VTTSCreateInstance(voice);
+        if (created == IntPtr.Zero) return false;
         if (_instance != IntPtr.Zero) VTTSDestroyInstance(_instance);
-        _instance = VTTSCreateInstance(voice);
-        if (_instance == IntPtr.Zero) return false;
+        _instance = created;
         _voice = voice;
         ApplyParameters();
         return true;
