@@ -159,7 +159,7 @@ public static class RadioPlayer
                 case "resume":
                     if (!IsPlaying && !_busy) TogglePlay();
                     break;
-                case "volume": SetVolume(Jd("volume") > 0 ? Jd("volume") : 0.8); break;
+                case "volume": SetVolume(a.TryGetProperty("volume", out var pv) && pv.ValueKind == JsonValueKind.Number ? pv.GetDouble() : 0.8); break;
                 case "vol_up": VolumeStep(0.1); break;
                 case "vol_down": VolumeStep(-0.1); break;
                 case "fwd": Seek(Jd("sec") > 0 ? Jd("sec") : 15); break;
@@ -288,6 +288,13 @@ public static class RadioPlayer
                 }
             }
             if (cts.IsCancellationRequested || !IsCurrent(cts)) return;
+            if (attempt >= maxAttempts)
+            {
+                _playing = false;
+                _busy = false;
+                Raise("播放失败：" + _name + "（这个台暂时播不了）");
+                break;
+            }
             // 重连：丢掉旧输出会话，短等后重新拉流
             TearDownOutput();
             Raise("连接中断，正在重连（第" + (attempt + 1) + "次）：" + _name);
@@ -337,6 +344,7 @@ public static class RadioPlayer
         EnsureOutput(cts);
 
         var buf = new byte[65536];
+        var decodedStart = DecodedBytes;
         var stdout = proc.StandardOutput.BaseStream;
         while (!cts.IsCancellationRequested && IsCurrent(cts))
         {
@@ -362,7 +370,7 @@ public static class RadioPlayer
             }
         }
         // 进程被 kill（取消）也会让 Read 返回 0，但那种情况上层会看 cancel 不报错
-        if (DecodedBytes == 0 && IsCurrent(cts) && !cts.IsCancellationRequested)
+        if (DecodedBytes == decodedStart && IsCurrent(cts) && !cts.IsCancellationRequested)
             throw new InvalidOperationException("没有音频数据");
     }
 
