@@ -237,12 +237,12 @@ public static class UiAnim
                         if (loop) a.RepeatBehavior = RepeatBehavior.Forever;
                         if (el is Control c)
                         {
-                            var br = c.Foreground as SolidColorBrush ?? UiKit.Tb("TextMuted") as SolidColorBrush;
+                            var br = (c.Foreground as SolidColorBrush ?? UiKit.Tb("TextMuted") as SolidColorBrush)?.Clone();
                             if (br != null) { c.Foreground = br; br.BeginAnimation(SolidColorBrush.ColorProperty, a); }
                         }
                         else if (el is TextBlock tb)
                         {
-                            var br = tb.Foreground as SolidColorBrush ?? UiKit.Tb("TextMuted") as SolidColorBrush;
+                            var br = (tb.Foreground as SolidColorBrush ?? UiKit.Tb("TextMuted") as SolidColorBrush)?.Clone();
                             if (br != null) { tb.Foreground = br; br.BeginAnimation(SolidColorBrush.ColorProperty, a); }
                         }
                         break;
@@ -307,7 +307,9 @@ public static class UiAnim
             var ay = new DoubleAnimation(0, oy, dur);
             tt.BeginAnimation(TranslateTransform.XProperty, ax);
             tt.BeginAnimation(TranslateTransform.YProperty, ay);
-            rect.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(dur.TotalMilliseconds * 1.2)));
+            var fade = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(dur.TotalMilliseconds * 1.2));
+            fade.Completed += (_, _) => panel.Children.Remove(rect);
+            rect.BeginAnimation(UIElement.OpacityProperty, fade);
         }
     }
 
