@@ -113,9 +113,19 @@ public partial class BoardPage : Page, IFocusablePage
     private string TF(string key, params object[] args)
     {
         var s = T(key);
-        foreach (var a in args)
+        for (var i = 0; i < args.Length; i++)
         {
-            s = s.Replace("{}", a?.ToString() ?? "");
+            var v = args[i]?.ToString() ?? "";
+            if (i == args.Length - 1)
+            {
+                s = s.Replace("{}", v);
+                break;
+            }
+            var at = s.IndexOf("{}", StringComparison.Ordinal);
+            if (at >= 0)
+            {
+                s = s.Remove(at, 2).Insert(at, v);
+            }
         }
         return s;
     }
