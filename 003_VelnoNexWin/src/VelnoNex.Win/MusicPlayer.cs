@@ -216,7 +216,7 @@ public static class MusicPlayer
             try
             {
                 _endProc ??= OnChannelEnd;
-                BASS_ChannelSetSync(h, BASS_SYNC_END, 0, _endProc, nint.Zero);
+                if (!_loop) BASS_ChannelSetSync(h, BASS_SYNC_END, 0, _endProc, nint.Zero);
             }
             catch { }
             CurrentName = name ?? "";
