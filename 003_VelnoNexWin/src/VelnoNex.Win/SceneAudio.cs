@@ -78,7 +78,7 @@ internal static class SceneAudio
         int generation;
         lock (Gate)
         {
-            if (persistent) _defaultNode = a.Clone();
+            if (defaultNode) _defaultNode = a.Clone();
             var hasBackground = false;
             foreach (var level in _sceneFrames.Keys)
             {
