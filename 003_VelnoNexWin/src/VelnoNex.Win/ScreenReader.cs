@@ -66,7 +66,6 @@ public static class ScreenReader
                 try { _zdsrState = Marshal.GetDelegateForFunctionPointer<IntFn>(NativeLibrary.GetExport(h, "GetSpeakState")); }
                 catch { }
                 _why = "找到争渡：" + zdsr;
-                return;
             }
             var nvda = FirstExisting(
                 Path.Combine(baseDir, "nvdaControllerClient64.dll"),
@@ -79,12 +78,15 @@ public static class ScreenReader
                 if (test() == 0)
                 {
                     _nvdaSpeak = Marshal.GetDelegateForFunctionPointer<NvdaSpeakFn>(NativeLibrary.GetExport(h, "nvdaController_speakText"));
-                    _chan = "NVDA";
-                    _why = "找到 NVDA：" + nvda;
+                    if (zdsr is null)
+                    {
+                        _chan = "NVDA";
+                        _why = "找到 NVDA：" + nvda;
+                    }
                 }
-                else _why = "有 NVDA 的 dll 但它没在跑";
+                else if (zdsr is null) _why = "有 NVDA 的 dll 但它没在跑";
             }
-            else _why = "没找到 ZDSRAPI_x64.dll / nvdaControllerClient64.dll";
+            else if (zdsr is null) _why = "没找到 ZDSRAPI_x64.dll / nvdaControllerClient64.dll";
         }
         catch (Exception ex) { _why = "读屏接口加载异常：" + ex.Message; }
     }
@@ -113,6 +115,7 @@ public static class ScreenReader
                 }
                 _why = "ZDSRAPI InitTTS rc=" + rc;
                 _zdsrSpeak = null;
+                if (_nvdaSpeak is not null) _chan = "NVDA";
             }
             return _nvdaSpeak is not null;
         }
