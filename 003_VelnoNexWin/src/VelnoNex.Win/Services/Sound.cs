@@ -386,7 +386,9 @@ namespace VelnoNex.Win
                     {
                         if (_qPlayingSeq == seq)
                             _qPlayingSeq = 0;
+                        _qDone.Remove(seq);
                     }
+                    if (done != null) RunDone(done);
                 }
             }
             catch
