@@ -98,17 +98,17 @@ public static class BoardDraw
             for (int c = 0; c < C; c++)
             {
                 double x = ox + step * c;
-                canvas.Children.Add(new Line { X1 = x, Y1 = oy, X2 = x, Y2 = oy + step * (R - 1), Stroke = line, StrokeThickness = 1.6 });
+                if (c > 0 && c < C - 1 && R > 5)
+                {
+                    canvas.Children.Add(new Line { X1 = x, Y1 = oy, X2 = x, Y2 = oy + step * 4, Stroke = line, StrokeThickness = 1.6 });
+                    canvas.Children.Add(new Line { X1 = x, Y1 = oy + step * 5, X2 = x, Y2 = oy + step * (R - 1), Stroke = line, StrokeThickness = 1.6 });
+                }
+                else canvas.Children.Add(new Line { X1 = x, Y1 = oy, X2 = x, Y2 = oy + step * (R - 1), Stroke = line, StrokeThickness = 1.6 });
             }
             for (int r = 0; r < R; r++)
             {
                 double y = oy + step * r;
-                if (r == 4 || r == 5)
-                {
-                    canvas.Children.Add(new Line { X1 = ox, Y1 = y, X2 = ox + step * 2, Y2 = y, Stroke = line, StrokeThickness = 1.6 });
-                    canvas.Children.Add(new Line { X1 = ox + step * (C - 3), Y1 = y, X2 = ox + step * (C - 1), Y2 = y, Stroke = line, StrokeThickness = 1.6 });
-                }
-                else canvas.Children.Add(new Line { X1 = ox, Y1 = y, X2 = ox + step * (C - 1), Y2 = y, Stroke = line, StrokeThickness = 1.6 });
+                canvas.Children.Add(new Line { X1 = ox, Y1 = y, X2 = ox + step * (C - 1), Y2 = y, Stroke = line, StrokeThickness = 1.6 });
             }
             // 中国象棋：九宫斜线 + 楚汉河界（行 4/5）
             if (R >= 10 && C >= 9)
@@ -233,50 +233,50 @@ public static class BoardDraw
         {
             case "otter":   // 水獭：尾巴 + 身体 + 头 + 耳朵 + 口鼻 + 眼鼻
                 Line(0.23, 0.18, 0.43, 0.35, edge, 6);
-                Ellipse(0, 0.12, d * 0.68, d * 0.5, body, 1.4);
-                Ellipse(0, -0.18, d * 0.55, d * 0.5, body, 1.4);
-                Ellipse(-0.22, -0.38, d * 0.16, d * 0.16, body, 1); Ellipse(0.22, -0.38, d * 0.16, d * 0.16, body, 1);
-                Ellipse(0, -0.08, d * 0.28, d * 0.18, Frozen(Color.FromArgb(0x7D, 255, 255, 255)));
-                Ellipse(-0.12, -0.23, d * 0.055, d * 0.065, Brushes.Black); Ellipse(0.12, -0.23, d * 0.055, d * 0.065, Brushes.Black);
-                Ellipse(0, -0.10, d * 0.07, d * 0.045, Brushes.Black);
+                Ellipse(0, d * 0.12, d * 0.68, d * 0.5, body, 1.4);
+                Ellipse(0, -d * 0.18, d * 0.55, d * 0.5, body, 1.4);
+                Ellipse(-d * 0.22, -d * 0.38, d * 0.16, d * 0.16, body, 1); Ellipse(d * 0.22, -d * 0.38, d * 0.16, d * 0.16, body, 1);
+                Ellipse(0, -d * 0.08, d * 0.28, d * 0.18, Frozen(Color.FromArgb(0x7D, 255, 255, 255)));
+                Ellipse(-d * 0.12, -d * 0.23, d * 0.055, d * 0.065, Brushes.Black); Ellipse(d * 0.12, -d * 0.23, d * 0.055, d * 0.065, Brushes.Black);
+                Ellipse(0, -d * 0.10, d * 0.07, d * 0.045, Brushes.Black);
                 break;
             case "turtle":  // 海龟：四肢 + 龟壳 + 头 + 壳纹
-                Ellipse(-0.26, 0.28, d * 0.17, d * 0.13, body, 1); Ellipse(0.26, 0.28, d * 0.17, d * 0.13, body, 1);
-                Ellipse(-0.31, 0.05, d * 0.16, d * 0.13, body, 1); Ellipse(0.31, 0.05, d * 0.16, d * 0.13, body, 1);
-                Ellipse(0, 0.02, d * 0.62, d * 0.52, body, 1.5); Ellipse(0, -0.30, d * 0.26, d * 0.22, body, 1.2);
-                Ellipse(0, 0.02, d * 0.38, d * 0.31, shine);
+                Ellipse(-d * 0.26, d * 0.28, d * 0.17, d * 0.13, body, 1); Ellipse(d * 0.26, d * 0.28, d * 0.17, d * 0.13, body, 1);
+                Ellipse(-d * 0.31, d * 0.05, d * 0.16, d * 0.13, body, 1); Ellipse(d * 0.31, d * 0.05, d * 0.16, d * 0.13, body, 1);
+                Ellipse(0, d * 0.02, d * 0.62, d * 0.52, body, 1.5); Ellipse(0, -d * 0.30, d * 0.26, d * 0.22, body, 1.2);
+                Ellipse(0, d * 0.02, d * 0.38, d * 0.31, shine);
                 Line(-0.24, -0.08, 0, -0.22, edge, 1.5); Line(0, -0.22, 0.24, -0.08, edge, 1.5);
                 Line(-0.24, 0.18, 0, 0.05, edge, 1.5); Line(0, 0.05, 0.24, 0.18, edge, 1.5);
-                Ellipse(-0.07, -0.33, d * 0.04, d * 0.05, Brushes.Black); Ellipse(0.07, -0.33, d * 0.04, d * 0.05, Brushes.Black);
+                Ellipse(-d * 0.07, -d * 0.33, d * 0.04, d * 0.05, Brushes.Black); Ellipse(d * 0.07, -d * 0.33, d * 0.04, d * 0.05, Brushes.Black);
                 break;
             case "crab":    // 螃蟹：腿 + 身体 + 钳子 + 眼柄
                 Line(-0.23, 0.06, -0.42, 0.22, edge, 3);
                 Line(-0.18, 0.18, -0.34, 0.35, edge, 3);
                 Line(0.23, 0.06, 0.42, 0.22, edge, 3);
                 Line(0.18, 0.18, 0.34, 0.35, edge, 3);
-                Ellipse(0, 0.10, d * 0.62, d * 0.38, body, 1.5);
-                Ellipse(-0.30, -0.02, d * 0.22, d * 0.19, body, 1.2); Ellipse(0.30, -0.02, d * 0.22, d * 0.19, body, 1.2);
+                Ellipse(0, d * 0.10, d * 0.62, d * 0.38, body, 1.5);
+                Ellipse(-d * 0.30, -d * 0.02, d * 0.22, d * 0.19, body, 1.2); Ellipse(d * 0.30, -d * 0.02, d * 0.22, d * 0.19, body, 1.2);
                 Line(-0.10, -0.08, -0.18, -0.26, edge, 2);
                 Line(0.10, -0.08, 0.18, -0.26, edge, 2);
-                Ellipse(-0.18, -0.29, d * 0.06, d * 0.06, Brushes.Black); Ellipse(0.18, -0.29, d * 0.06, d * 0.06, Brushes.Black);
+                Ellipse(-d * 0.18, -d * 0.29, d * 0.06, d * 0.06, Brushes.Black); Ellipse(d * 0.18, -d * 0.29, d * 0.06, d * 0.06, Brushes.Black);
                 break;
             case "gull":    // 海鸥：翅膀形鸟 + 橙尖嘴
                 Polygon(Frozen(Color.FromArgb(0xBE, 255, 255, 255)), [(-0.05, 0.02), (-0.40, -0.18), (-0.25, 0.20)], stroke: 1);
                 Polygon(Frozen(Color.FromArgb(0xBE, 255, 255, 255)), [(0.05, 0.02), (0.40, -0.18), (0.25, 0.20)], stroke: 1);
-                Ellipse(0, 0.12, d * 0.45, d * 0.50, body, 1.3);
-                Ellipse(0, -0.22, d * 0.30, d * 0.29, body, 1.2);
+                Ellipse(0, d * 0.12, d * 0.45, d * 0.50, body, 1.3);
+                Ellipse(0, -d * 0.22, d * 0.30, d * 0.29, body, 1.2);
                 Polygon(Frozen(Color.FromRgb(0xF5, 0xB8, 0x35)), [(0.10, -0.25), (0.30, -0.20), (0.10, -0.15)], stroke: 1);
-                Ellipse(-0.06, -0.26, d * 0.045, d * 0.05, Brushes.Black); Ellipse(0.06, -0.26, d * 0.045, d * 0.05, Brushes.Black);
+                Ellipse(-d * 0.06, -d * 0.26, d * 0.045, d * 0.05, Brushes.Black); Ellipse(d * 0.06, -d * 0.26, d * 0.045, d * 0.05, Brushes.Black);
                 break;
             case "starfish": // 海星
                 Polygon(body, [(0, -0.44), (0.11, -0.15), (0.42, -0.14), (0.18, 0.06), (0.27, 0.36),
                                (0, 0.20), (-0.27, 0.36), (-0.18, 0.06), (-0.42, -0.14), (-0.11, -0.15)], stroke: 1.4);
-                Ellipse(-0.10, -0.07, d * 0.045, d * 0.05, Brushes.Black); Ellipse(0.10, -0.07, d * 0.045, d * 0.05, Brushes.Black);
+                Ellipse(-d * 0.10, -d * 0.07, d * 0.045, d * 0.05, Brushes.Black); Ellipse(d * 0.10, -d * 0.07, d * 0.045, d * 0.05, Brushes.Black);
                 break;
             case "shell":   // 扇贝：贝壳 + 纹路
-                Ellipse(0, 0.08, d * 0.76, d * 0.5, body, 1.5);
+                Ellipse(0, d * 0.08, d * 0.76, d * 0.5, body, 1.5);
                 for (int i = -2; i <= 2; i++) Line(0, 0.27, i * 0.14, -0.15, edge, 1.4);
-                Ellipse(0, 0.32, d * 0.48, d * 0.11, Frozen(Color.FromArgb(0x64, 255, 255, 255)), 1);
+                Ellipse(0, d * 0.32, d * 0.48, d * 0.11, Frozen(Color.FromArgb(0x64, 255, 255, 255)), 1);
                 break;
             case "lemon":
                 Ellipse(0, 0, d * 0.78, d * 0.55, body, 1.4); Ellipse(-d * 0.24, -d * 0.09, d * 0.2, d * 0.11, shine);
