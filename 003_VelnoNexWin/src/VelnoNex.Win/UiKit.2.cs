@@ -153,12 +153,15 @@ public static partial class UiKit
         }
         if (type == "datetime")
         {
-            var d = (DatePicker)EditBox(Make("date", key, dft.Length >= 10 ? dft.Substring(0, 10) : "", label));
+            var d = new DatePicker(); if (dft.Length >= 10 && DateTime.TryParseExact(dft.Substring(0, 10), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dd0)) d.SelectedDate = dd0;
+            if (label.Length > 0) System.Windows.Automation.AutomationProperties.SetName(d, label);
             string dftTime = dft.Length > 11 ? dft.Substring(11) : "00:00";
             var tm = EditBox(Make("time", key, dftTime, label));
+            var tmBox = (TextBox)((StackPanel)tm).Children[((StackPanel)tm).Children.Count - 1];
             var box = new TextBox { Width = 1, Height = 1, Opacity = 0, Tag = key };
-            void Kv() { box.Text = ((d.SelectedDate != null) ? d.SelectedDate.Value.ToString("yyyy-MM-dd") : "") + " " + dftTime; }
+            void Kv() { box.Text = ((d.SelectedDate != null) ? d.SelectedDate.Value.ToString("yyyy-MM-dd") : "") + " " + tmBox.Text; }
             d.SelectedDateChanged += (s2, e2) => Kv();
+            tmBox.TextChanged += (s2, e2) => Kv();
             Kv();
             var sp = new StackPanel { Orientation = Orientation.Horizontal };
             sp.Children.Add(d); sp.Children.Add(tm); sp.Children.Add(box);
@@ -272,7 +275,8 @@ public static partial class UiKit
                 foreach (var e in ar.Entries)
                 {
                     if (e.FullName.EndsWith("/")) continue;
-                    string outp = Path.Combine(to, e.FullName.Replace('/', Path.DirectorySeparatorChar));
+                    string outp = Path.GetFullPath(Path.Combine(to, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                    if (!outp.StartsWith(Path.GetFullPath(to).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     string od = Path.GetDirectoryName(outp);
                     if (!string.IsNullOrEmpty(od) && !Directory.Exists(od)) Directory.CreateDirectory(od);
                     using (var st = e.Open()) using (var fs = File.Create(outp)) st.CopyTo(fs);
