@@ -358,6 +358,7 @@ public static partial class UiKit
                 catch (Exception ex)
                 {
                     UpdateCheckLog("出错：" + ex.Message);
+                    if (attempt == 2) StartupGate.MarkUpdateReady();
                     await Task.Delay(1500);
                 }
         });
