@@ -86,9 +86,10 @@ public static partial class UiPage
                     }
                     UiKit.StampCtx(lb, act, prm, view, tab); Wire(lb);
                     System.Windows.Automation.AutomationProperties.SetName(lb, lab.Length > 0 ? lab : "多选列表");
-                    lb.KeyDown += delegate (object s, KeyEventArgs e)
+                    lb.SelectionChanged += delegate
                     {
-                        if (e.Key == Key.Space) { e.Handled = true; UiKit.OnChange(act, key, SelectedValues(lb), prm, view, tab, prm); }
+                        string url = UiKit.OnChangeUrl(act, key, SelectedValues(lb), prm, view, tab, prm);
+                        if (url.Length > 0) Run(url, SelectedValues(lb), say);
                     };
                     Add(host, lb, spec);
                     return true;
