@@ -564,8 +564,8 @@ public static partial class UiPage
                     }
                     // Selection fades; focus-within is a separate (instant)
                     // trigger, and the gate keeps them apart.
-                    item.Selected += (_, _) => { if (action?.IsKeyboardFocusWithin != true) UiAnim.Animate(0, 1, e => { card.Background = UiAnim.Color(sentinel, focusBrush, e); card.BorderBrush = UiAnim.Color(borderBrush, sentinel, e); }, owner: item); };
-                    item.Unselected += (_, _) => { if (action?.IsKeyboardFocusWithin != true) UiAnim.Animate(1, 0, e => { card.Background = UiAnim.Color(sentinel, focusBrush, e); card.BorderBrush = UiAnim.Color(borderBrush, sentinel, e); }); };
+                    item.Selected += (_, _) => { if (action?.IsKeyboardFocusWithin != true) UiAnim.Animate(0, 1, e => { card.Background = UiAnim.Color(UiKit.Tb("CardBg"), focusBrush, e); card.BorderBrush = UiAnim.Color(borderBrush, sentinel, e); }, owner: item); };
+                    item.Unselected += (_, _) => { if (action?.IsKeyboardFocusWithin != true) UiAnim.Animate(1, 0, e => { card.Background = UiAnim.Color(UiKit.Tb("CardBg"), focusBrush, e); card.BorderBrush = UiAnim.Color(borderBrush, sentinel, e); }); };
                     item.IsKeyboardFocusWithinChanged += (_, _) => { style(ItemsControl.ItemsControlFromItemContainer(item) is ListBox owner && ReferenceEquals(owner.SelectedItem, item)); };
                     item.MouseDoubleClick += (_, _) => ActivateListRow(lb);
                     lb.Items.Add(item);
