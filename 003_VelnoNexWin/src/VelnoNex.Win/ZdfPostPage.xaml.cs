@@ -237,9 +237,13 @@ public partial class ZdfPostPage : Page
                 Nav.Go("zdf_login");
                 return;
             }
+            MainWindow.ShowOverlay(new MsgControl(e.Message.Length > 0
+                            ? e.Message
+                            : "加载失败，请重试"));
         }
         catch
         {
+            MainWindow.ShowOverlay(new MsgControl("加载失败，请重试"));
         }
         finally
         {
