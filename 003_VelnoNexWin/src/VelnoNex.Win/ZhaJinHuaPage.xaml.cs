@@ -563,13 +563,13 @@ public partial class ZhaJinHuaPage : Page
         var pop = new BottomMenuControl(title.Length > 0 ? title : "选择要出的牌型", map);
         pop.Picked += key =>
         {
-            if (key == "cancel") { _menuSig = ""; SendRaw("{\"type\":\"combo\",\"index\":0}"); FocusRows(); return; }
+            if (key == "cancel") { _menuSig = ""; if (ReferenceEquals(_menuCtl, pop)) _menuCtl = null; SendRaw("{\"type\":\"combo\",\"index\":0}"); FocusRows(); return; }
             if (int.TryParse(key, out int i) && i >= 0 && i < bodies.Count && bodies[i].Length > 0)
             {
-                _menuSig = ""; SendRaw(bodies[i]); FocusRows();
+                _menuSig = ""; if (ReferenceEquals(_menuCtl, pop)) _menuCtl = null; SendRaw(bodies[i]); FocusRows();
             }
         };
-        pop.Closed += () => { _menuSig = ""; SendRaw("{\"type\":\"combo\",\"index\":0}"); FocusRows(); };
+        pop.Closed += () => { _menuSig = ""; if (ReferenceEquals(_menuCtl, pop)) _menuCtl = null; SendRaw("{\"type\":\"combo\",\"index\":0}"); FocusRows(); };
         _menuCtl = pop;
         MainWindow.ShowOverlay(pop);
     }
