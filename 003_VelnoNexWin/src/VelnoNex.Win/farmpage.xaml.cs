@@ -831,6 +831,7 @@ public partial class FarmPage
             }
             if (k.StartsWith("do_plant_all:")) { await RunPlantAllAsync(k.Substring(13)); return; }
             if (k.StartsWith("do_upgrade_all:")) { await RunUpgradeAllAsync(k.Substring(15)); return; }
+            if (k == "do_steal") { await RunFarmStealAsync(slot); return; }
             if (k.StartsWith("do_help:"))
             {
                 var parts = k.Split(':');
