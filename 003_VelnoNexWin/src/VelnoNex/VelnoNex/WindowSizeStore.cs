@@ -36,7 +36,7 @@ public partial class ZdfLoginPage : Page
             PassEntry.KeyDown += OnInputKeyDown;
             PassEntry.KeyDown += (_, e) =>
             {
-                if (e.Key == Key.Enter) { e.Handled = true; _ = DoLoginAsync(); }
+                if (e.Key == Key.Enter) { e.Handled = true; if (LoginBtn.IsEnabled) _ = DoLoginAsync(); }
             };
         };
     }
