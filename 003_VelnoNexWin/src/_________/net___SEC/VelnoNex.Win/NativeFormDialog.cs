@@ -270,7 +270,8 @@ public static class NativeFormDialog
                     }
                     case "progress":
                     {
-                        var pb = new ProgressBar { Minimum = UiKit.Num(it, "min", 0), Maximum = UiKit.Num(it, "max", 100), Value = UiKit.Num(it, "value", 0) };
+                        var pb = new ProgressBar { Minimum = UiKit.Num(it, "min", 0), Maximum = UiKit.Num(it, "max", 100) };
+                        pb.Value = Math.Min(pb.Maximum, Math.Max(pb.Minimum, UiKit.Num(it, "value", 0)));
                         pb.Height = 20;
                         string st = UiKit.Str(it, "state").Trim().ToLowerInvariant();
                         pb.Style = st == "marquee" ? ProgressBarStyle.Marquee
