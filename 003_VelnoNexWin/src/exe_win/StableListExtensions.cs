@@ -45,7 +45,7 @@ namespace VelnoNex.Win
             AssignKeys(rows);
 
             StableList.Apply(store, rows,
-                o => keyMap.TryGetValue(o, out var mk) ? mk : KeyOf(o),
+                o => o != null && keyMap.TryGetValue(o, out var mk) ? mk : KeyOf(o),
                 (o, s) => Copy(o, s));
 
             void AssignKeys(IEnumerable<T> seq)
@@ -53,6 +53,7 @@ namespace VelnoNex.Win
                 var cnt = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (var o in seq)
                 {
+                    if (o == null) continue;
                     string k = KeyOf(o);
                     cnt.TryGetValue(k, out int n);
                     cnt[k] = n + 1;
