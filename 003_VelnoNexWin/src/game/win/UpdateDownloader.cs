@@ -53,7 +53,8 @@ internal static class UpdateDownloader
         else if (to.Length == 0)
         {
             var name = Str(d, "file_name");
-            if (name.Length == 0) name = url[(url.LastIndexOf('/') + 1)..];
+            var path = url.Split('?', '#')[0];
+            if (name.Length == 0) name = path[(path.LastIndexOf('/') + 1)..];
             if (name.Length == 0) name = "update.bin";
             to = Path.Combine(Environment.ExpandEnvironmentVariables("%USERPROFILE%\\Downloads"), name);
         }
