@@ -299,7 +299,7 @@ public static class Nav
         while (cur != null)
         {
             if (ReferenceEquals(cur, root)) return true;
-            cur = System.Windows.Media.VisualTreeHelper.GetParent(cur) ?? System.Windows.LogicalTreeHelper.GetParent(cur);
+            cur = (cur is System.Windows.Media.Visual || cur is System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(cur) : null) ?? System.Windows.LogicalTreeHelper.GetParent(cur);
         }
         return false;
     }
