@@ -140,6 +140,22 @@ public static class AudioBus
             playback.Media = new MediaFoundationReader(path);
             playback.Out = new WaveOutEvent();
             playback.OnStopped = onStopped;
+            playback.Loop = loop;
+            playback.Out.PlaybackStopped += (_, _) =>
+            {
+                if (playback.Loop && !playback.ByStop && playback.Media is not null)
+                {
+                    try { playback.Media.Position = 0; playback.Out?.Play(); }
+                    catch { }
+                }
+                else
+                {
+                    playback.Current = "";
+                    var ended = playback.OnStopped;
+                    playback.OnStopped = null;
+                    if (!playback.ByStop) { try { ended?.Invoke(); } catch { } }
+                }
+            };
             playback.VolumeProvider = new NAudio.Wave.SampleProviders.VolumeSampleProvider(playback.Media.ToSampleProvider()) { Volume = Math.Max(0f, Math.Min(1f, volume)) };
             playback.Out.Init(playback.VolumeProvider.ToWaveProvider16());
             playback.Current = path;
