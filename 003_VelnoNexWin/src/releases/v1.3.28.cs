@@ -17,7 +17,7 @@ public static partial class UiPage
                 using var j = System.Text.Json.JsonDocument.Parse(prm);
                 foreach (var p in j.RootElement.EnumerateObject())
                     d[p.Name] = p.Value.ValueKind == System.Text.Json.JsonValueKind.String
-                        ? p.Value.GetString() ?? "" : p.Value.GetRawText();
+                        ? p.Value.GetString() ?? "" : (object)p.Value.Clone();
             }
             catch { }
         }
