@@ -154,8 +154,8 @@ public static partial class UiPage
                     double padW = 16, padH = 8;
                     string padStr = UiKit.Str(spec, "pad");
                     string[] padParts = padStr.Split(',');
-                    if (padParts.Length >= 1) double.TryParse(padParts[0].Trim(), out padW);
-                    if (padParts.Length >= 2) double.TryParse(padParts[1].Trim(), out padH);
+                    if (padParts.Length >= 1 && double.TryParse(padParts[0].Trim(), out double pw)) padW = pw;
+                    if (padParts.Length >= 2 && double.TryParse(padParts[1].Trim(), out double ph)) padH = ph;
 
                     var panelHost = new StackPanel { Orientation = Orientation.Vertical };
                     var pillRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 12) };
@@ -169,6 +169,7 @@ public static partial class UiPage
                             bool on = i == idx;
                             buttons[i].Background = on ? selectedBg : normalBg;
                             buttons[i].Foreground = on ? selectedFg : normalFg;
+                            buttons[i].IsTabStop = on;
                             bodies[i].Visibility = on ? Visibility.Visible : Visibility.Collapsed;
                         }
                         selectedIndex = idx;
@@ -316,7 +317,7 @@ public static partial class UiPage
                         if (e.Key == Key.Enter && act.Length > 0)
                         {
                             string payload = k.Length > 0
-                                ? "{\"" + k + "\":" + UiKit.Esc(nb.Text) + "}"
+                                ? "{\"" + k + "\":" + (long.TryParse(nb.Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out long nv) ? nv.ToString(System.Globalization.CultureInfo.InvariantCulture) : "\"" + UiKit.Esc(nb.Text) + "\"") + "}"
                                 : "{}";
                             UiPage.Emit(act, payload);
                         }
@@ -419,7 +420,7 @@ public static partial class UiPage
                     if (act.Length > 0) UiPage.Emit(act, "{\"checked\":" + (sw.IsChecked == true ? "true" : "false") + "}");
                     UiPage.LogUi($"SWITCH checked={sw.IsChecked}");
                 };
-                label.MouseLeftButtonUp += (_, _) => { sw.IsChecked = !sw.IsChecked; UiPage.LogUi($"LABEL click -> checked={sw.IsChecked}"); };
+                label.MouseLeftButtonUp += (_, _) => { sw.IsChecked = !sw.IsChecked; if (act.Length > 0) UiPage.Emit(act, "{\"checked\":" + (sw.IsChecked == true ? "true" : "false") + "}"); UiPage.LogUi($"LABEL click -> checked={sw.IsChecked}"); };
 
                 Add(host, row, spec);
                 return true;
@@ -1322,7 +1323,7 @@ public static partial class UiPage
                     ClipToBounds = true,
                     HorizontalAlignment = HorizontalAlignment.Left
                 };
-                string fmotion = (UiKit.Str(spec, "motion") ?? "fall").ToLowerInvariant();
+                string fmotion = (UiKit.Str(spec, "motion") is { Length: > 0 } fmv ? fmv : "fall").ToLowerInvariant();
                 string fshape = (UiKit.Str(spec, "shape") ?? "dot").ToLowerInvariant();
                 int fcount = Math.Max(1, Math.Min(200, UiKit.Num(spec, "count", 24)));
                 int fsize = UiKit.Num(spec, "size", 8);
@@ -1456,6 +1457,8 @@ public static partial class UiPage
                     var ftimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Math.Max(400, fdur)) };
                     ftimer.Tick += (_, _) => burst();
                     ftimer.Start();
+                    fxHost.Loaded += (_, _) => ftimer.Start();
+                    fxHost.Unloaded += (_, _) => ftimer.Stop();
                 }
                 try { AutomationProperties.SetName(fxHost, name.Length > 0 ? name : "特效"); } catch { }
                 Add(host, fxHost, spec);
