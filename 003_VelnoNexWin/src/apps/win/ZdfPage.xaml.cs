@@ -147,8 +147,15 @@ public partial class ZdfPage : Page
         {
             Nav.Go("zdf_login");
         }
+        catch (ApiException ex)
+        {
+            MainWindow.ShowOverlay(new MsgControl(ex.Message.Length > 0
+                            ? ex.Message
+                            : "加载失败，请重试"));
+        }
         catch (Exception)
         {
+            MainWindow.ShowOverlay(new MsgControl("加载失败，请重试"));
         }
         finally
         {
