@@ -26,7 +26,7 @@ public partial class LoginPage : Page
                 if (e.Key == Key.Return)
                 {
                     e.Handled = true;
-                    _ = DoLoginAsync();
+                    if (LoginBtn.IsEnabled) _ = DoLoginAsync();
                 }
             };
         };
