@@ -40,7 +40,7 @@ public static partial class UiKit
         }
     }
 
-    /// <summary>自检一句话：到底拉下来没有（发版 53 加）。</summary>
+    /// <summary>自检一句话：到底拉下来没有。</summary>
     public static string DebugTableSummary
     {
         get
@@ -73,7 +73,7 @@ public static partial class UiKit
         catch { }
         return "";
     }
-    /// <summary>终端实测（反馈 82）：一个组合 = “修饰键 + 一个主键”，修饰键在组合前面会重排。
+    /// <summary>终端实测：一个组合 = “修饰键 + 一个主键”，修饰键在组合前面会重排。
     /// “空格 ctrl”写的是 ctrl+space，这里按这里的顺序合回去——下一站移动端/电视/原生写法不同，归他们。</summary>
     public static string ComboOf(KeyEventArgs e)
     {
@@ -132,7 +132,7 @@ public static partial class UiKit
         return false;
     }
 
-    /// <summary>终端实测（反馈 82 加）：表里拿到的本地动作都认什么——用户在设置里自己指派动作时拿来挑的下拉。</summary>
+    /// <summary>终端实测：表里拿到的本地动作都认什么——用户在设置里自己指派动作时拿来挑的下拉。</summary>
     public static string LocalActNames
     {
         get { try { var a = new List<string>(_localActs.Keys); a.Sort(); return string.Join(" ", a); } catch { return ""; } }
@@ -146,7 +146,7 @@ public static partial class UiKit
         _localActs["" + name.ToLowerInvariant()] = handler;
     }
 
-    /// <summary>给自检报告看的“查阅本地动作”（发版 52）。</summary>
+    /// <summary>给自检报告看的“查阅本地动作”。</summary>
     public static bool RunLocal(string name, string args = "")
     {
         if (string.IsNullOrEmpty(name)) return false;
@@ -212,7 +212,7 @@ public static partial class UiKit
         return "";
     }
 
-    /// <summary>整个软件只有一个入口（发版 47）：所有按键先来这里。
+    /// <summary>整个软件只有一个入口：所有按键先来这里。
     /// 记日志、查表，命中就执行并标记已处理。</summary>
     public static bool TryHotkey(string page, KeyEventArgs e, Action<string>? say = null)
     {
@@ -228,7 +228,7 @@ public static partial class UiKit
         if (_keys.Count == 0) return false;
         string cmb = combo;
         if (InTextBox() && cmb.StartsWith("CTRL")) return false;
-        // 查键的三级（反馈 89）：①这一格的控件 ②这一格在的页 ③全局。
+        // 查键的三级：①这一格的控件 ②这一格在的页 ③全局。
         string so = ScopeKey();
         var lookups = new List<string>();
         if (so.Length > 0) lookups.Add("ctrl:" + so);
@@ -241,7 +241,7 @@ public static partial class UiKit
                 var (kcombo, act, prm, view, route, say2, once, cap) = _keys[i];
                 if (kcombo != cmb) continue;
                 if (IsNavOnly(kcombo) && once != "ctrl" && !cap) continue;
-                if (kcombo == "SPACE" && act == "@play_pause" && !PlayerFocus.HasAny) continue; // 没有播放器在听（发版 60）：空格让位
+                if (kcombo == "SPACE" && act == "@play_pause" && !PlayerFocus.HasAny) continue; // 没有播放器在听：空格让位
                 e.Handled = true;
                 try
                 {
@@ -278,7 +278,7 @@ public static partial class UiKit
             if (!_keyPages.TryGetValue("global", out var idx)) return false;
             foreach (var i in idx)
             {
-                if (!_sysIdx.Contains(i)) continue; // 只有系统级条目进全局钩子（反馈 49）
+                if (!_sysIdx.Contains(i)) continue; // 只有系统级条目进全局钩子
                 var o = _keys[i];
                 if (o.Item1 != combo || IsNavOnly(o.Item1)) continue;
                 if (o.Item5.Length > 0 || o.Item4.Length > 0) continue; // 带跳转的条目只在本窗口里管，不进全局钩子
@@ -312,7 +312,7 @@ public static partial class UiKit
         Task.Run(async () =>
         {
             // 这一次启动只查一次；有更新就弹提示窗。
-            // 服务端没回应先有两次机会再放行（反馈 54）
+            // 服务端没回应先有两次机会再放行
             for (int attempt = 0; attempt < 3; attempt++)
                 try
                 {
@@ -325,7 +325,7 @@ public static partial class UiKit
                         await Task.Delay(1500);
                         if (await PatchUpdater.CheckAndApplyAsync())
                             break;
-                        StartupGate.MarkUpdateReady(); // 反馈 63：各家程序能说所有权时，主程序行为不变
+                        StartupGate.MarkUpdateReady(); // 各家程序能说所有权时，主程序行为不变
                         break;
                     }
                     // 通知只回答 prompt/ui_page/ui_rows
@@ -371,7 +371,7 @@ public static partial class UiKit
         if (Interlocked.Exchange(ref _manualChecking, 1) == 1) return;
         UpdateCheckLog("手动检查开始：ver=" + AppInfo.Version);
         MainWindow.Announce("正在检查更新，请稍等");
-        // 节流 1.5 秒（发版 98）
+        // 节流 1.5 秒
         if ((DateTime.Now - _manualCheckedAt).TotalSeconds < 1.5) { Interlocked.Exchange(ref _manualChecking, 0); return; }
         _manualCheckedAt = DateTime.Now;
         try
