@@ -190,7 +190,7 @@ public partial class FarmPage
         if (FarmMenu.IsOpen) return;
         if (e.Key == Key.Enter)
         {
-            var mi = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedItem as Item;
+            var mi = FarmList.SelectedItem as Item;
             if (mi != null) { e.Handled = true; _ = ExecuteAsync(mi); }
         }
         else if (e.Key == Key.Apps
@@ -205,7 +205,7 @@ public partial class FarmPage
     private void OpenLandOpsMenuForSelected()
     {
         if (CurrentView() != "lands") return;
-        if (((System.Windows.Controls.Primitives.Selector)FarmList).SelectedItem is not Item item) return;
+        if (FarmList.SelectedItem is not Item item) return;
         if (TryOwnSlot(item.Kind, out var slot)) OpenLandOpsMenu(slot);
     }
 
@@ -216,7 +216,7 @@ public partial class FarmPage
         if (!TryRowItemAt(e, out var index, out var item)) return;
         if (TryOwnSlot(item!.Kind, out var slot))
         {
-            ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex = index;
+            FarmList.SelectedIndex = index;
             OpenLandOpsMenu(slot);
         }
     }
@@ -273,9 +273,9 @@ public partial class FarmPage
     private void SaveFocus()
     {
         var key = CurrentView();
-        var i = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        var i = FarmList.SelectedIndex;
         _focus[key] = i >= 0 ? i : 0;
-        _focusKinds[key] = (((System.Windows.Controls.Primitives.Selector)FarmList).SelectedItem as Item)?.Kind ?? "";
+        _focusKinds[key] = (FarmList.SelectedItem as Item)?.Kind ?? "";
     }
 
     private async Task PushViewAsync(string key)
@@ -436,7 +436,7 @@ public partial class FarmPage
     // 动作回执：刷新农场页 + 操作后定位回旧行 + 播报结果
     private async Task RunActionAsync(string action, object prms, bool fromMenu = false, string voiceKey = "")
     {
-        _restoreIndex = fromMenu && _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = fromMenu && _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         var result = "";
         try
         {
@@ -534,7 +534,7 @@ public partial class FarmPage
     // 单块直种：先播种植音效，再发动作并播报结果
     private async Task RunPlantWithSoundAsync(int slot, string crop)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         await Task.Delay(Sound.PlayFarmPlantStart());
         var result = "";
         try
@@ -553,7 +553,7 @@ public partial class FarmPage
     // 批量操作：一次往返，本地先播完音效再报结果
     private async Task RunBulkServerAsync(string action, string state)
     {
-        _restoreIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = FarmList.SelectedIndex;
         var sfx = action switch { "water" => "eff_farm_water", "weed" => "eff_farm_weed", "pest" => "eff_farm_pest", "blight" => "eff_farm_pest", "fall" => "eff_farm_weed",
             "dig" => "eff_farm_dig", "harvest" => "eff_farm_harvest", _ => "" };
         if (sfx.Length > 0) await Task.Delay(Sound.PlaySfxMs(sfx));
@@ -571,7 +571,7 @@ public partial class FarmPage
     // 出售产物：单条（走 farm_sell，用产物 key）
     private async Task RunProduceSellAsync(string item, int count)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_gold"));   // 出售金币声
         try
@@ -590,7 +590,7 @@ public partial class FarmPage
     // 一键施肥
     private async Task RunFertilizeAllAsync()
     {
-        _restoreIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_farm_fert"));
         try
@@ -609,7 +609,7 @@ public partial class FarmPage
     // 一键出售产物
     private async Task RunSellAllProduceAsync()
     {
-        _restoreIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_gold"));   // 出售金币声
         try
@@ -627,7 +627,7 @@ public partial class FarmPage
     // 一键出售宠物产物
     private async Task RunSellAllPetAsync()
     {
-        _restoreIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_gold"));
         try
@@ -645,7 +645,7 @@ public partial class FarmPage
     // 宠物产物：按数量卖出
     private async Task RunPetProduceSellAsync(string item, int count)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_gold"));   // 出售金币声
         try
@@ -664,13 +664,13 @@ public partial class FarmPage
     // 一键播种：挑种→批量
     private async Task OpenPlantAllSeedMenu()
     {
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         await OpenServerMenuAsync("farm_plant_all_menu", new { game = SessionState.GameName });
     }
 
     private async Task RunPlantAllAsync(string crop)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlayFarmPlantStart());
         try
@@ -690,13 +690,13 @@ public partial class FarmPage
     // 一键升级：先挑目标品质
     private async Task OpenUpgradeAllMenu()
     {
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         await OpenServerMenuAsync("farm_upgrade_all_options", new { game = SessionState.GameName });
     }
 
     private async Task RunUpgradeAllAsync(string target)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         var result = "";
         await Task.Delay(Sound.PlaySfxMs("eff_farm_up"));
         try
@@ -735,7 +735,7 @@ public partial class FarmPage
     {
         if (!_landMeta.TryGetValue(slot, out var meta) || meta.Locked) return;
         _menuSlot = slot;
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         try
         {
             var rj = await ApiClient.Call("farm_land_menu", new { game = SessionState.GameName, slot, right = right ? 1 : 0 });
@@ -754,7 +754,7 @@ public partial class FarmPage
     {
         if (!_targetLandMeta.TryGetValue(slot, out var meta)) return;
         _menuSlot = slot;
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         ShowOpsMenu("地块操作", BuildTargetLandOps(slot));
     }
 
@@ -880,7 +880,7 @@ public partial class FarmPage
     // 偷取单块成熟作物（farm_steal）
     private async Task RunFarmStealAsync(int slot)
     {
-        _restoreIndex = _returnIndex >= 0 ? _returnIndex : ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex;
+        _restoreIndex = _returnIndex >= 0 ? _returnIndex : FarmList.SelectedIndex;
         await Task.Delay(Sound.PlaySfxMs("eff_farm_steal"));
         var result = "";
         try
@@ -900,7 +900,7 @@ public partial class FarmPage
     private async Task OpenSeedMenuForSlot(int slot)
     {
         _menuSlot = slot;
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         try
         {
             var rj = await ApiClient.Call("farm_seed_menu", new { game = SessionState.GameName, slot });
@@ -975,7 +975,7 @@ public partial class FarmPage
     private void FocusListIndex(int index)
     {
         if (index < 0 || index >= _items.Count) return;
-        ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex = index;
+        FarmList.SelectedIndex = index;
         try { FarmList.UpdateLayout(); }
         catch { }
         Dispatcher.BeginInvoke(() =>
@@ -1119,7 +1119,7 @@ public partial class FarmPage
             LocalListCache.Save(cacheKey, rows.Select(x => new LocalListCache.Row { Text = x.Name, Act = x.Kind }));
             if (CurrentView() == "steal")
             {
-                var sel = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedItem as Item;
+                var sel = FarmList.SelectedItem as Item;
                 if ((sel?.Kind ?? "").Length > 0) _focusKinds["steal"] = sel!.Kind;   // 保住停留不移动
                 SetList(CloneRows(_stealRows));
                 FocusFirst();
@@ -1210,14 +1210,14 @@ public partial class FarmPage
     private void OpenPetProduceMenu(string item)
     {
         _menuItem = item;
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         _ = OpenServerMenuAsync("farm_pet_produce_menu", new { game = SessionState.GameName, key = item });
     }
 
     private void OpenProduceMenu(string item)
     {
         _menuItem = item;
-        _returnIndex = ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex >= 0 ? ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex : 0;
+        _returnIndex = FarmList.SelectedIndex >= 0 ? FarmList.SelectedIndex : 0;
         _ = OpenServerMenuAsync("farm_produce_menu", new { game = SessionState.GameName, key = item });
     }
 
@@ -1232,9 +1232,9 @@ public partial class FarmPage
         else if (_restoreIndex >= 0 && _restoreIndex < _items.Count) { idx = _restoreIndex; _restoreIndex = -1; }
         else idx = _focus.TryGetValue(cv, out var remembered) && remembered >= 0 && remembered < _items.Count ? remembered : 0;
         _focus[cv] = idx;   // 落点写回记忆，避免继续停在旧行
-        ((System.Windows.Controls.Primitives.Selector)FarmList).SelectedIndex = idx;
+        FarmList.SelectedIndex = idx;
         try { FarmList.ScrollIntoView(FarmList.Items[idx]); } catch { }
-        try { Logs.W("focus", $"farm idx={idx} kind={(((System.Windows.Controls.Primitives.Selector)FarmList).SelectedItem as Item)?.Kind}"); } catch { }
+        try { Logs.W("focus", $"farm idx={idx} kind={(FarmList.SelectedItem as Item)?.Kind}"); } catch { }
         try { FarmList.UpdateLayout(); }
         catch { }
         Dispatcher.BeginInvoke(() =>

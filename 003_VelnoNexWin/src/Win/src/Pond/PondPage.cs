@@ -270,7 +270,7 @@ namespace VelnoNex.Win
             if (!(PondList.InputHitTest(p) is DependencyObject hit))
                 return;
             DependencyObject? cur = hit;
-            while (cur != null && !(cur is ListBoxItem) && cur != (DependencyObject)PondList)
+            while (cur != null && !(cur is ListBoxItem) && cur != PondList)
                 cur = VisualTreeHelper.GetParent(cur);
             if (cur is not ListBoxItem lbi)
                 return;
