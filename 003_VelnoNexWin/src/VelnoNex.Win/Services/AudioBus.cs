@@ -97,6 +97,24 @@ public static class AudioBus
         Take(key).Stop();
         // 媒体播放使用 NAudio 输出。
         var playback = new Playback();
+        // 播完：循环就回到开头接着放（主解码器或兜底的 MediaFoundationReader，谁在用回谁），否则通知结束。
+        EventHandler<StoppedEventArgs> stopped = (_, _) =>
+        {
+            var media = playback.Reader ?? playback.Media;
+            if (playback.Loop && !playback.ByStop && media is not null)
+            {
+                try { media.Position = 0; playback.Out?.Play(); }
+                catch { }
+            }
+            else
+            {
+                playback.Current = "";
+                var ended = playback.OnStopped;
+                playback.OnStopped = null;
+                // 强制 Stop（ByStop=true）不是自然播完——不通知，否则会把刚换上来的下一首抢停。
+                if (!playback.ByStop) { try { ended?.Invoke(); } catch { } }
+            }
+        };
         try
         {
             playback.Reader = Sound.OpenAudioStream(path);
@@ -105,22 +123,7 @@ public static class AudioBus
             playback.Out = new WaveOutEvent();
             playback.VolumeProvider = new NAudio.Wave.SampleProviders.VolumeSampleProvider(playback.Reader.ToSampleProvider()) { Volume = Math.Max(0f, Math.Min(1f, volume)) };
             playback.Out.Init(playback.VolumeProvider.ToWaveProvider16());
-            playback.Out.PlaybackStopped += (_, _) =>
-            {
-                if (playback.Loop && !playback.ByStop && playback.Reader is not null)
-                {
-                    try { playback.Reader.Position = 0; playback.Out?.Play(); }
-                    catch { }
-                }
-                else
-                {
-                    playback.Current = "";
-                    var ended = playback.OnStopped;
-                    playback.OnStopped = null;
-                    // 强制 Stop（ByStop=true）不是自然播完——不通知，否则会把刚换上来的下一首抢停。
-                    if (!playback.ByStop) { try { ended?.Invoke(); } catch { } }
-                }
-            };
+            playback.Out.PlaybackStopped += stopped;
             playback.Current = path;
             lock (Gate)
             {
@@ -141,21 +144,7 @@ public static class AudioBus
             playback.Out = new WaveOutEvent();
             playback.OnStopped = onStopped;
             playback.Loop = loop;
-            playback.Out.PlaybackStopped += (_, _) =>
-            {
-                if (playback.Loop && !playback.ByStop && playback.Media is not null)
-                {
-                    try { playback.Media.Position = 0; playback.Out?.Play(); }
-                    catch { }
-                }
-                else
-                {
-                    playback.Current = "";
-                    var ended = playback.OnStopped;
-                    playback.OnStopped = null;
-                    if (!playback.ByStop) { try { ended?.Invoke(); } catch { } }
-                }
-            };
+            playback.Out.PlaybackStopped += stopped;
             playback.VolumeProvider = new NAudio.Wave.SampleProviders.VolumeSampleProvider(playback.Media.ToSampleProvider()) { Volume = Math.Max(0f, Math.Min(1f, volume)) };
             playback.Out.Init(playback.VolumeProvider.ToWaveProvider16());
             playback.Current = path;
