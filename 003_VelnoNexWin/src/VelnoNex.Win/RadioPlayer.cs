@@ -279,13 +279,6 @@ public static class RadioPlayer
             {
                 // 被取消（用户手动停/翻台）就悄悄结束；其余是断线/打开失败
                 if (cts.IsCancellationRequested || !IsCurrent(cts)) return;
-                if (attempt >= maxAttempts)
-                {
-                    _playing = false;
-                    _busy = false;
-                    Raise("播放失败：" + _name + "（这个台暂时播不了）");
-                    break;
-                }
             }
             if (cts.IsCancellationRequested || !IsCurrent(cts)) return;
             if (attempt >= maxAttempts)
