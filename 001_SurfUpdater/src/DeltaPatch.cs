@@ -49,7 +49,6 @@ internal static class DeltaPatch
             else
             {
                 steps = ParseSteps(root);
-                if (rel.Length == 0) rel = steps[0].File;
                 baseSha = Sha256(baseData);
                 if (baseSha != steps[0].BaseSha) throw new System.IO.InvalidDataException("基准文件版本不匹配");
             }
