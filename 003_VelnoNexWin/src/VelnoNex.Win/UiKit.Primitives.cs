@@ -157,7 +157,7 @@ public static partial class UiKit
             if (label.Length > 0) System.Windows.Automation.AutomationProperties.SetName(d, label);
             string dftTime = dft.Length > 11 ? dft.Substring(11) : "00:00";
             var tm = EditBox(Make("time", key, dftTime, label));
-            var tmBox = (TextBox)((StackPanel)tm).Children[((StackPanel)tm).Children.Count - 1];
+            var tmBox = (TextBox)((StackPanel)tm).Children[^1];
             var box = new TextBox { Width = 1, Height = 1, Opacity = 0, Tag = key };
             void Kv() { box.Text = ((d.SelectedDate != null) ? d.SelectedDate.Value.ToString("yyyy-MM-dd") : "") + " " + tmBox.Text; }
             d.SelectedDateChanged += (s2, e2) => Kv();
