@@ -34,11 +34,11 @@ internal static class VideoPlay
         CloseCurrent();
         try
         {
-            var s = new MpvSession(url, title, withCookies, list, start);
+            var s = new MpvSession(url, title, withCookies, list, start, autoplay);
             var multi = list != null && list.Count > 1;
             _cur = s;
 
-            s.Opened += () => say?.Invoke("正在播放" + (title.Length > 0 ? "：" + title : "") + "。空格暂停，左右光标快进快退，上下光标调音量，退格关掉。" + (multi ? "ALT加右光标下一集，ALT加左光标上一集。" : ""));
+            s.Opened += () => say?.Invoke((autoplay ? "正在播放" : "已打开，暂停中") + (title.Length > 0 ? "：" + title : "") + "。空格暂停，左右光标快进快退，上下光标调音量，退格关掉。" + (multi ? "ALT加右光标下一集，ALT加左光标上一集。" : ""));
             s.PauseChanged += p => say?.Invoke(p ? "已暂停" : "正在播放");
             s.VolumeChanged += v => say?.Invoke("音量 " + v + "%");
             s.Ended += () => { if (!s.HasNext) say?.Invoke("播放完了。想再放一遍就按空格。"); };

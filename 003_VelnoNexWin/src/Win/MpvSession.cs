@@ -64,7 +64,8 @@ namespace VelnoNex.Win
         //   年龄限制/会员视频要登录态才放。
         // list/start：一份串起来的播放列表（分类连放）——mpv 一口气全列好、ALT+←→ 翻；
         //   分段文件（B站 durl 一段一份不相关的直链）也走这条。
-        public MpvSession(string url, string title, bool withCookies = false, List<Item> list = null, int start = 0)
+        // autoplay=false：打开后停在开头，按空格才放。
+        public MpvSession(string url, string title, bool withCookies = false, List<Item> list = null, int start = 0, bool autoplay = true)
         {
             bool pl = list != null && list.Count > 1;
             if (pl) { foreach (var it in list) _names.Add(it.Title ?? ""); PlaylistCount = list.Count;
@@ -109,6 +110,7 @@ namespace VelnoNex.Win
             }
             string ytdlFmt = UiKit.StyleStr("video_window", "ytdl_format", "");
             if (ytdlFmt.Length > 0) a.Add("--ytdl-format=" + ytdlFmt);
+            if (!autoplay) a.Add("--pause");
 
             if (pl)
             {
