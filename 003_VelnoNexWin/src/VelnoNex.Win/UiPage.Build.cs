@@ -94,7 +94,6 @@ public static partial class UiPage
     /// <summary>Styles and adds an element, applying tab order, focus id, gestures, scope and animation.</summary>
     private static void Add(System.Windows.Controls.Panel host, FrameworkElement el, JsonElement spec)
     {
-        TryLook(el, spec);                      // visual style from overrides
         int tab = UiKit.Num(spec, "tab", -1);  // native accessibility/automation tab order
         if (tab >= 0)
         {
@@ -116,6 +115,7 @@ public static partial class UiPage
         }
         catch { }
         host.Children.Add(el);
+        TryLook(el, spec);                      // visual style from overrides, once el has its parent (a non-Control is swapped in place for a tinted/rounded Border)
         // Declarative motion (anim/loop_anim/dur/delay/dir) via UiAnim.
         try
         {
