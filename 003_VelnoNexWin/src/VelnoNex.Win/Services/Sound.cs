@@ -443,14 +443,19 @@ namespace VelnoNex.Win
             catch { return false; }
         }
 
-        /// <summary>新音效 / 停止 / 关窗：清空队列，避免旧结算排队继续发声。</summary>
+        /// <summary>新音效 / 停止 / 关窗：清空队列，避免旧结算排队继续发声；被清掉的段照样回调 done，等着的结算接着走。</summary>
         private static void InterruptQueue()
         {
+            var dones = new List<Action>();
             lock (_qLock)
             {
+                foreach (var d in _qDone.Values) if (d != null) dones.Add(d);
+                foreach (var item in _q) if (item.Done != null) dones.Add(item.Done);
+                _qDone.Clear();
                 _q.Clear();
                 _qPlayingSeq = 0;
             }
+            foreach (var d in dones) RunDone(d);
         }
 
         /// <summary>刮刮卡开局 = 语音 scratch_start + sfx eff_scratch。</summary>
