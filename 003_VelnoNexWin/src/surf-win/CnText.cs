@@ -41,19 +41,18 @@ public static class CnText
         var parts = new Stack<string>();
         long t = n; int bigC = 0;
         while (t >= 10000) { t /= 10000; bigC++; }
-        int idx = 0; long prevHigh = 0; bool lower = false; // 上一轮处理过的（低一段）数值，整段是 0 也算；lower：低位有没有非零段
+        int idx = 0; long prevHigh = 0;                    // 上一轮处理过的（低一段）数值，整段是 0 也算：决定要不要补「零」
         while (n > 0)
         {
             long seg = n % 10000;
             if (seg > 0)
             {
-                // 「…万零三百」「…亿零一千」：低位有数、低一段不足千（整段是 0 也算）→ 补一个「零」。
-                if (idx > 0 && lower && prevHigh < 1000)
+                // 「…万零三百」「…亿零一千」：低位已念出数（parts 非空）、低一段不足千（整段是 0 也算）→ 补一个「零」。
+                if (parts.Count > 0 && prevHigh < 1000)
                     parts.Push("零");
                 string s = idx == bigC ? SegLeading((int)seg) : Seg((int)seg);
                 // 最高一段用 SegLeading，其余段用 Seg
                 parts.Push(idx == 0 ? s : s + Big(idx));
-                lower = true;
             }
             prevHigh = seg;
             n /= 10000; idx++;
